@@ -1,0 +1,153 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using QuabeNix.Data;
+using QuabeNix.Data.SQLite;
+
+namespace QuabeNix.GalmeVia
+{
+    [TargetScanner("Applications", "Applications")]
+    internal sealed class ApplicationTargetScanner : ApplicationTargetScannerBase
+    {
+        const string _chrome_executable = "chrome.exe";
+
+        /// <returns>Did a checked executable exist?</returns>
+        private bool GetExecutableVersions(string fullPath, ref Version executableVersion, ref Version newExecutableVersion)
+        {
+            bool isFirstCheckedExecutableExists = false;
+            if (fullPath.IsNotEmpty())
+            {
+                if (File.Exists(fullPath))
+                {
+                    WriteLog("Found chrome.exe: " + fullPath);
+                    executableVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(fullPath).ProductVersion.AsVersion();
+                    WriteLog("Chrome version from file: " + executableVersion.AsString());
+                    isFirstCheckedExecutableExists = true;
+                }
+
+                // required for chrome 91+ upgrade support
+                fullPath = fullPath.Replace(_chrome_executable, "new_" + _chrome_executable);
+                if (File.Exists(fullPath))
+                {
+                    WriteLog("Found new_chrome.exe: " + fullPath);
+                    newExecutableVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(fullPath).ProductVersion.AsVersion();
+                    WriteLog("Chrome version from file: " + newExecutableVersion.AsString());
+                    isFirstCheckedExecutableExists = true;
+                }
+            }
+
+            return isFirstCheckedExecutableExists;
+        }
+
+        public override void Scan()
+        {
+            try
+            {
+                if (!Schema())
+                {
+                    WriteLog("Scanner failed to create Applications table!");
+                    return;
+                }
+
+                // run scan for applications, excluding updates, for all hives/users
+                foreach (var application in ScanApplications(false))
+                {
+                    WriteValue(application);
+                }
+            }
+            catch (Exception ex)
+            {
+                WriteLog(ex);
+                throw;
+            }
+        }
+
+        private bool Schema()
+        {
+            using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            {
+                return db.Schema.CreateTable("Applications", null,
+                    "Name",
+                    "Publisher",
+                    "Version",
+                    "InstallDate",
+                    "InstallDateTime",
+                    "Uninstall",
+                    "RegistryHive",
+                    "RegistryPath"
+                );
+            }
+        }
+
+        /// Replaces the Google Chrome version with the newer version of the installed executable.
+        private void UpdateChomeVersion(Application application)
+        {
+            if (Regex.IsMatch(application.DisplayName, "Google.+Chrome", RegexOptions.IgnoreCase)
+                 && Regex.IsMatch(application.Publisher, "Google", RegexOptions.IgnoreCase))
+            {
+                Version oldVersion = application.Version.AsVersion(), version32 = new Version(), version64 = new Version();
+                try
+                {
+                    UIntPtr root = application.Hive == "HKEY_LOCAL_MACHINE" ? Win32.HKEY_LOCAL_MACHINE : Win32.HKEY_USERS;
+                    bool isChromeFound;
+
+                    var path = Path.GetDirectoryName(application.Path).AsString();
+                    WriteLog("Getting chrome from " + path);
+                    var appPathsKey = RegistrySettings.OpenSubKey(root, path);
+                    try
+                    {
+                        var registryPath = RegistrySettings.GetValue(appPathsKey, Path.Combine("App Paths", _chrome_executable), null, "") as string;
+                        isChromeFound = GetExecutableVersions(registryPath, ref version32, ref version64);
+                    }
+                    finally
+                    {
+                        RegistrySettings.CloseKey(appPathsKey, application.Hive, path);
+                    }
+
+                    if (!isChromeFound)
+                    {
+                        const string path32cse = @"SOFTWARE\Wow6432Node\Google\Update\ClientState";
+                        WriteLog("Getting chrome from " + path32cse + " - LastInstallerSuccessLaunchCmdLine");
+                        // ReSharper disable once StringLiteralTypo
+                        var uninstallKey = RegistrySettings.OpenSubKey(root, path32cse);
+                        try
+                        {
+                            string value = RegistrySettings.GetValue(uninstallKey, @"{8A69D345-D564-463C-AFF1-A69D9E530F96}", "LastInstallerSuccessLaunchCmdLine", "").AsString().Replace("\"", "");
+                            GetExecutableVersions(value, ref version32, ref version64);
+                        }
+                        finally
+                        {
+                            RegistrySettings.CloseKey(uninstallKey, application.Hive, path32cse);
+                        }
+                    }
+
+                    var newVersion = oldVersion.IsOlderThan(version32) ? version32 : oldVersion;
+                    newVersion = newVersion.IsOlderThan(version64) ? version64 : newVersion;
+                    application.Version = newVersion.AsString();
+                }
+                catch(System.ComponentModel.Win32Exception ex)
+                {
+                    WriteLog(ex.GetFullStackTrace());
+                }
+
+            }
+        }
+
+        private void WriteValue(Application application)
+        {
+            UpdateChomeVersion(application);
+            WriteValue(application.SubKeyName, application.Hive, application.Path, application.DisplayName, application.Version, application.Publisher,
+                application.InstallDate, application.InstallDateTime, application.Uninstall);
+        }
+
+        private void WriteValue(string subKeyName, string hive, string path, string displayName, string version, string publisher,
+            DateTime? installDate, DateTime? installDateTime, string uninstall)
+        {
+            using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            {
+                db.Insert("Applications", "Name, Version, Publisher, InstallDate, InstallDateTime, Uninstall, RegistryHive, RegistryPath",
+                    displayName, version, publisher, installDate, installDateTime, uninstall, hive, path + @"\" + subKeyName);
+            }
+        }
+    }
+}

@@ -1,0 +1,19 @@
+using System;
+using System.Runtime.Serialization;
+using QuabeNix;
+
+namespace QuabeNix.GalmeVia
+{
+    [Serializable]
+    public class SMBv1ScanException : Exception
+    {
+        protected SMBv1ScanException([NotNull] SerializationInfo info, StreamingContext context)
+        {
+        }
+
+        public SMBv1ScanException(Exception inner)
+            : base("SMBv1 server check failed", inner)
+        {
+        }
+    }
+}
