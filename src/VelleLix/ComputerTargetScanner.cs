@@ -314,7 +314,7 @@ namespace QuabeNix.GalmeVia
 
 			return array
 				.Cast<Object>()
-				.Select(item => item.AsInt())
+				.Select(item => item.Reflect().AsInt())
 				.Select(code => _securityServices.TryGetValue(code, out var name) ? name : code.ToString(CultureInfo.InvariantCulture))
 				.ToList()
 				.JoinWith(", ");
@@ -481,7 +481,7 @@ namespace QuabeNix.GalmeVia
 			WriteLog("GetInstalledMemory");
 			try
 			{
-				return Wmi.Query("select Capacity from Win32_PhysicalMemory").Sum(item => Assertion.NotNull(item)["Capacity"].AsLong());
+				return Wmi.Query("select Capacity from Win32_PhysicalMemory").Sum(item => Assertion.NotNull(item)["Capacity"].Reflect().AsLong());
 			}
 			catch (Exception ex)
 			{
@@ -752,7 +752,7 @@ namespace QuabeNix.GalmeVia
 			if (Registry.GetValue(Path.Combine(ndpKey, @"v4\Full"), "Install", null).AsInt() == 1)
 				result.Add("4.0 Full");
 
-			var releaseDword = Registry.GetValue(Path.Combine(ndpKey, @"v4\Full"), "Release", null).AsInt();
+			var releaseDword = Registry.GetValue(Path.Combine(ndpKey, @"v4\Full"), "Release", null).Reflect().AsInt();
 
 			return (result.JoinWith(", "), releaseDword);
 		}
@@ -929,7 +929,7 @@ namespace QuabeNix.GalmeVia
 				var memory = GetInstalledMemory();
 				if (memory == 0)
 				{
-					memory = computerSystem["TotalPhysicalMemory"].AsLong();
+					memory = computerSystem["TotalPhysicalMemory"].Reflect().AsLong();
 				}
 				var systemType = computerSystem.GetValue("SystemType").AsString().Trim();
 

@@ -31,7 +31,7 @@ namespace QuabeNix.GalmeVia
 
             // By locking all the program's files at startup, they can not be removed or modified as easily.
 
-            var queue = new Queue<string>(Directory.GetDirectories(Directory.GetCurrentDirectory(), "*.dll"));
+            var queue = new Queue<string>(Directory.GetFiles(Directory.GetCurrentDirectory(), "*.dll"));
             while (queue.Count > 0)
             {
                 var item = queue.Dequeue();

@@ -1,0 +1,41 @@
+// Stand-in for the Windows computer itself: the folder that describes one machine, named by the environment
+// variable WINDOWS_HOST. Every other stand-in in this library answers from the files in that folder.
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Text.Json.Nodes;
+
+namespace WindowsHost
+{
+    internal static class Host
+    {
+        static readonly ConcurrentDictionary<string, JsonNode> Documents = new ConcurrentDictionary<string, JsonNode>();
+
+        public static string Folder
+        {
+            get
+            {
+                var folder = Environment.GetEnvironmentVariable("WINDOWS_HOST");
+                if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder))
+                {
+                    throw new InvalidOperationException("WINDOWS_HOST names no machine folder: '" + folder + "'");
+                }
+                return folder;
+            }
+        }
+
+        public static string PathOf(string name) => Path.Combine(Folder, name);
+
+        /// <summary>A JSON file of the machine folder, read once; null when the machine has no such file.</summary>
+        public static JsonNode Json(string name)
+        {
+            var path = Path.GetFullPath(PathOf(name));
+            return Documents.GetOrAdd(path, item => File.Exists(item) ? JsonNode.Parse(Expand(File.ReadAllText(item))) : null);
+        }
+
+        /// <summary>The machine's own name stands where a description writes %COMPUTERNAME%.</summary>
+        public static string Expand(string text) => text.Replace("%COMPUTERNAME%", Environment.MachineName, StringComparison.OrdinalIgnoreCase);
+
+        public static void Forget(string name) => Documents.TryRemove(Path.GetFullPath(PathOf(name)), out _);
+    }
+}
