@@ -2,6 +2,7 @@
 // variable WINDOWS_HOST. Every other stand-in in this library answers from the files in that folder.
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Text.Json.Nodes;
 
@@ -33,8 +34,13 @@ namespace WindowsHost
             return Documents.GetOrAdd(path, item => File.Exists(item) ? JsonNode.Parse(Expand(File.ReadAllText(item))) : null);
         }
 
-        /// <summary>The machine's own name stands where a description writes %COMPUTERNAME%.</summary>
-        public static string Expand(string text) => text.Replace("%COMPUTERNAME%", Environment.MachineName, StringComparison.OrdinalIgnoreCase);
+        /// <summary>
+        /// The machine's own name stands where a description writes %COMPUTERNAME%, and the logon session of this
+        /// process where it writes %SESSIONID%.
+        /// </summary>
+        public static string Expand(string text) => text
+            .Replace("%COMPUTERNAME%", Environment.MachineName, StringComparison.OrdinalIgnoreCase)
+            .Replace("%SESSIONID%", Process.GetCurrentProcess().SessionId.ToString(), StringComparison.OrdinalIgnoreCase);
 
         public static void Forget(string name) => Documents.TryRemove(Path.GetFullPath(PathOf(name)), out _);
     }

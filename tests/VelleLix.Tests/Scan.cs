@@ -48,6 +48,9 @@ namespace VelleLix.Tests
 
         public string LogFile => Path.Combine(Folder, "log.txt");
 
+        /// <summary>Environment variables of the Windows host (SystemDrive...) that the program is started with.</summary>
+        public Dictionary<string, string> Environment { get; } = new Dictionary<string, string>();
+
         public string Log => File.ReadAllText(LogFile);
 
         /// <summary>Writes a file of the machine description, such as wmi.json or registry.reg.</summary>
@@ -85,8 +88,12 @@ namespace VelleLix.Tests
             // The stand-in host's programs (SCHTASKS) and PowerShell modules (BitLocker) are found as Windows finds its own.
             var stubs = Path.Combine(Repository, "stubs");
             start.Environment["WINDOWS_HOST"] = Machine;
-            start.Environment["PATH"] = Path.Combine(stubs, "bin") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH");
+            start.Environment["PATH"] = Path.Combine(stubs, "bin") + Path.PathSeparator + System.Environment.GetEnvironmentVariable("PATH");
             start.Environment["PSModulePath"] = Path.Combine(stubs, "Modules");
+            foreach (var variable in Environment)
+            {
+                start.Environment[variable.Key] = variable.Value;
+            }
             using (var process = Process.Start(start))
             {
                 var error = process.StandardError.ReadToEndAsync();
