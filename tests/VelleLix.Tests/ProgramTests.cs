@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -82,6 +83,33 @@ namespace VelleLix.Tests
                 scan.Run();
 
                 Assert.Contains("Database backup not created", File.ReadAllText(Path.Combine(scan.Machine, "eventlog.json")));
+            }
+        }
+
+        [Fact]
+        public void WithoutArgumentsItScansTheDatabaseBesideTheProgramAndHoldsItsFilesOpen()
+        {
+            var program = AppContext.BaseDirectory;
+            using (var scan = new Scan("PowerShell"))
+            {
+                // The script lists the program's *.dll files that the process holds open.
+                File.WriteAllText(Path.Combine(program, "Uptime.ps1"),
+                    "(Get-ChildItem /proc/$PID/fd | ForEach-Object { $_.LinkTarget } | Where-Object { $_ -like '*.dll' -and (Split-Path $_) -eq $PWD.Path } | Sort-Object -Unique).Count");
+                File.Copy(scan.Database, Path.Combine(program, "scanner.db"), true);
+                try
+                {
+                    scan.Start(program);
+                    File.Copy(Path.Combine(program, "scanner.db"), scan.Database, true);
+                }
+                finally
+                {
+                    foreach (var file in new[] { "Uptime.ps1", "scanner.db", "scanner.db.bak", "output.log" }.Concat(Directory.GetFiles(program, "step.*.txt")))
+                    {
+                        File.Delete(Path.Combine(program, file));
+                    }
+                }
+
+                Assert.Equal(Directory.GetFiles(program, "*.dll").Length.ToString(), scan.Lines("select Value from PowerShellValues").Single());
             }
         }
 

@@ -77,11 +77,14 @@ namespace VelleLix.Tests
         }
 
         /// <summary>Starts VelleLix in the scan folder; with no arguments it is given the database and the log file.</summary>
-        public string Run(params string[] args)
+        public string Run(params string[] args) => Start(Folder, args.Length == 0 ? new[] { Database, LogFile } : args);
+
+        /// <summary>Starts VelleLix in a working folder with these arguments (none: the way it runs by itself).</summary>
+        public string Start(string workingDirectory, params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = Folder, RedirectStandardOutput = true, RedirectStandardError = true };
+            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = workingDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VelleLix.dll"));
-            foreach (var arg in args.Length == 0 ? new[] { Database, LogFile } : args)
+            foreach (var arg in args)
             {
                 start.ArgumentList.Add(arg);
             }
