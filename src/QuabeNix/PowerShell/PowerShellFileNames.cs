@@ -7,14 +7,14 @@ namespace QuabeNix._PowerShell
     {
         extension(System.Management.Automation.PowerShell)
         {
-            /// <summary>The name of a scanner's script file: its FileName, else its Name made a file name, with .ps1.</summary>
+            /// <summary>
+            /// The name of a scanner's script file in the current directory: the file part of its FileName, else its Name,
+            /// with characters that Windows file names can't hold and ' (which ends the quoted path in the script) as _, and .ps1.
+            /// </summary>
             public static string GenerateFileName(string fileName, string name)
             {
-                var file = Path.GetFileName(fileName.AsString().Replace('\\', '/'));
-                if (file.IsEmpty())
-                {
-                    file = new string(name.AsString().Select(item => Path.GetInvalidFileNameChars().Contains(item) || item == '\\' ? '_' : item).ToArray());
-                }
+                var file = Path.GetFileName(fileName.AsString().Replace('\\', '/')).IfEmpty(name.AsString());
+                file = new string(file.Select(item => item < ' ' || "\"<>|:*?\\/'".Contains(item) ? '_' : item).ToArray());
                 return file.EndsWith(".ps1", System.StringComparison.OrdinalIgnoreCase) ? file : file + ".ps1";
             }
         }
