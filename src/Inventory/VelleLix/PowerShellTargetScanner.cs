@@ -135,6 +135,10 @@ namespace QuabeNix.GalmeVia
             {
                 powerShell.AddScript(@"$PSVersionTable.PSVersion");
                 var version = powerShell.Invoke().FirstOrDefault()?.BaseObject;
+                if (version is SemanticVersion semanticVersion) // PowerShell 6 and later
+                {
+                    return semanticVersion.Major;
+                }
                 if (version is System.Version versionCasted)
                 {
                     return versionCasted.Major;
