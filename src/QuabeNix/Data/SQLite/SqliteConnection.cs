@@ -157,7 +157,8 @@ namespace QuabeNix.Data.SQLite
                 case IEnumerable items:
                     return items.Cast<object>().Select(item => item.AsString()).JoinLines();
                 default:
-                    return value;
+                    // Microsoft.Data.Sqlite binds values only: any other object (a PowerShell object...) is written as its text.
+                    return value is IConvertible || value.GetType().IsValueType ? value : value.ToString();
             }
         }
     }
