@@ -78,7 +78,9 @@ namespace WindowsHost
                         if (child == null)
                         {
                             child = new RegistryNode { Name = part, LastWriteTime = fileTime };
-                            key.Children.Add(child);
+                            // Windows keeps sub keys sorted by name, whatever order they were written in
+                            var index = key.Children.FindIndex(item => string.Compare(item.Name, part, StringComparison.OrdinalIgnoreCase) > 0);
+                            key.Children.Insert(index < 0 ? key.Children.Count : index, child);
                         }
                         key = child;
                     }
