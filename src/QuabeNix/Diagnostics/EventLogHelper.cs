@@ -8,13 +8,16 @@ namespace QuabeNix.Diagnostics
     {
         const long BootEventId = 6009;
 
-        /// <summary>The time of the last boot: the newest event 6009 that the EventLog service writes at start-up.</summary>
+        /// <summary>
+        /// The time of the last boot: the newest event 6009 that the EventLog service writes at start-up. Its InstanceId
+        /// carries the severity bits above the event id (2147489657), as Windows gives it.
+        /// </summary>
         public static bool TryGetLocalBootUpTimeFromEventLog(out DateTime bootUpTime)
         {
             using (var log = new EventLog("System"))
             {
                 var entry = log.Entries.Cast<EventLogEntry>()
-                    .Where(item => item.InstanceId == BootEventId && item.Source == "EventLog")
+                    .Where(item => (item.InstanceId & 0xFFFF) == BootEventId && item.Source == "EventLog")
                     .OrderByDescending(item => item.TimeGenerated)
                     .FirstOrDefault();
                 bootUpTime = entry?.TimeGenerated ?? default;
