@@ -1,0 +1,51 @@
+using System;
+using System.Diagnostics;
+using System.Linq;
+using Xunit;
+
+namespace VelleLix.Tests
+{
+    public class UsersAndGroupsTests
+    {
+        [Fact]
+        public void UsersAndGroupsScanWritesLocalAccountsGroupMembersAndCurrentUser()
+        {
+            using (var scan = ComputerTests.Machine("UsersAndGroups"))
+            {
+                scan.Run();
+
+                var name = Environment.MachineName;
+                Assert.Equal(new[] { "Administrator|Built-in|True|S-1-5-21-9-500", "kiosk||False|S-1-5-21-9-1001" }, scan.Lines("select * from LocalUsers"));
+                Assert.Equal(new[] { "Administrators|Admins|S-1-5-32-544", "Users|Users|S-1-5-32-545" }, scan.Lines("select * from LocalGroups"));
+                Assert.Equal(new[] { $"Administrators|{name}|Administrator|1", "Administrators|CONTOSO|Domain Admins|0", $"Users|{name}|kiosk|1" },
+                    scan.Lines("select * from LocalGroupMembers order by GroupName, UserName"));
+                var user = scan.Rows("select * from CurrentUser").Single();
+                Assert.Equal(@"CONTOSO\alice", user["CurrentUser"]);
+                Assert.NotNull(user["ADDisplayNameError"]);
+            }
+        }
+
+        // Its own logon session, alive while it runs.
+        static Process NewSession() => Process.Start(new ProcessStartInfo("setsid", "sleep 30"));
+
+        [Fact]
+        public void CurrentUserIsTheFirstLoggedOnUserByPriorityNamedFromTheSettingsCache()
+        {
+            using (var dave = NewSession())
+            using (var bob = NewSession())
+            using (var scan = ComputerTests.Machine("UsersAndGroups"))
+            {
+                scan.With("wmi.json", ComputerTests.Wmi.Replace(@"'UserName': 'CONTOSO\\alice'", @"'UserName': 'NT AUTHORITY\\SYSTEM'")
+                    .Replace("'LogonId': '1002'", "'LogonId': '1003', 'LogonType': 2, 'StartTime': '20240501073000.000000+000' }, { 'LogonId': '1002'"));
+                scan.With("sessions.json", ComputerTests.Sessions.Replace("4000000", bob.Id.ToString())
+                    .Replace("[", $"[ {{ 'SessionId': {dave.Id}, 'LogonId': 1003, 'UserName': 'dave', 'Domain': 'CONTOSO', 'State': 'Active', 'Sid': 'S-1-5-21-1-1003' }},"));
+                scan.Execute(@"insert into Settings values ('CurrentUser', 'CONTOSO\dave'), ('ADFirstName', 'Dave'), ('ADLastName', 'Doe'), ('ADDisplayName', 'Dave Doe')");
+                scan.Run();
+                dave.Kill();
+                bob.Kill();
+
+                Assert.Equal(new[] { @"CONTOSO\dave|Dave|Doe|Dave Doe|" }, scan.Lines("select * from CurrentUser"));
+            }
+        }
+    }
+}
