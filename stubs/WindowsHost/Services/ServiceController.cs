@@ -1,5 +1,10 @@
-// Stand-in for System.ServiceProcess.ServiceController on the Windows host.
+// Stand-in for System.ServiceProcess.ServiceController on the Windows host, over the services of the machine folder
+// (see ServiceDatabase).
 using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Text.Json.Nodes;
+using WindowsHost;
 
 namespace System.ServiceProcess
 {
@@ -10,12 +15,27 @@ namespace System.ServiceProcess
 
     public class ServiceController : IDisposable
     {
-        public ServiceController(string name) => throw new NotImplementedException();
-        public static ServiceController[] GetServices() => throw new NotImplementedException();
-        public string ServiceName => throw new NotImplementedException();
-        public string DisplayName => throw new NotImplementedException();
-        public bool CanPauseAndContinue => throw new NotImplementedException();
-        public ServiceControllerStatus Status => throw new NotImplementedException();
+        readonly string _name;
+
+        public ServiceController(string name)
+        {
+            _name = name;
+        }
+
+        public static ServiceController[] GetServices() =>
+            ServiceDatabase.All.Select(item => new ServiceController(ServiceDatabase.Text(item, "Name"))).ToArray();
+
+        JsonObject Service => ServiceDatabase.Find(_name)
+                              ?? throw new InvalidOperationException("Service " + _name + " was not found on computer '.'.", new Win32Exception(1060));
+
+        public string ServiceName => ServiceDatabase.Text(Service, "Name");
+
+        public string DisplayName => ServiceDatabase.Text(Service, "DisplayName");
+
+        public bool CanPauseAndContinue => ServiceDatabase.Value<bool>(Service, "CanPauseAndContinue");
+
+        public ServiceControllerStatus Status => Enum.Parse<ServiceControllerStatus>(ServiceDatabase.Text(Service, "Status"));
+
         public void Dispose() { }
     }
 }
