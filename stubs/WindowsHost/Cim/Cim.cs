@@ -1,12 +1,19 @@
-// Stand-in for Microsoft.Management.Infrastructure (CIM) on the Windows host.
+// Stand-in for Microsoft.Management.Infrastructure (CIM) on the Windows host: a class's static methods answered from
+// the WMI repository of the machine folder (wmi.json, see WmiRepository), as its "methods" entry, where an embedded
+// object of the out-parameters is a CimInstance.
 using System;
+using System.Linq;
+using System.Management;
 
 namespace Microsoft.Management.Infrastructure
 {
     public sealed class CimSession : IDisposable
     {
-        public static CimSession Create(string computerName) => throw new NotImplementedException();
-        public CimMethodResult InvokeMethod(string namespaceName, string className, string methodName, CimMethodParametersCollection methodParameters) => throw new NotImplementedException();
+        public static CimSession Create(string computerName) => new CimSession();
+
+        public CimMethodResult InvokeMethod(string namespaceName, string className, string methodName, CimMethodParametersCollection methodParameters) =>
+            new CimMethodResult(new ManagementClass(namespaceName, className, null).InvokeMethod(methodName, null, null));
+
         public void Dispose() { }
     }
 
@@ -14,33 +21,87 @@ namespace Microsoft.Management.Infrastructure
 
     public sealed class CimMethodResult : IDisposable
     {
-        public CimMethodResultParameterCollection OutParameters => throw new NotImplementedException();
+        internal CimMethodResult(ManagementBaseObject outParameters)
+        {
+            OutParameters = new CimMethodResultParameterCollection(outParameters);
+        }
+
+        public CimMethodResultParameterCollection OutParameters { get; }
+
         public void Dispose() { }
     }
 
     public sealed class CimMethodResultParameterCollection
     {
-        public CimMethodParameter this[string name] => throw new NotImplementedException();
+        readonly ManagementBaseObject _parameters;
+
+        internal CimMethodResultParameterCollection(ManagementBaseObject parameters)
+        {
+            _parameters = parameters;
+        }
+
+        /// <summary>The out-parameter, or null when the method has none of that name.</summary>
+        public CimMethodParameter this[string name] =>
+            _parameters.Properties.Find(name) is PropertyData found ? new CimMethodParameter(CimInstance.Wrap(found.Value)) : null;
     }
 
     public sealed class CimMethodParameter
     {
-        public object Value => throw new NotImplementedException();
+        internal CimMethodParameter(object value)
+        {
+            Value = value;
+        }
+
+        public object Value { get; }
     }
 
     public sealed class CimInstance : IDisposable
     {
-        public CimPropertyCollection CimInstanceProperties => throw new NotImplementedException();
+        internal CimInstance(ManagementBaseObject item)
+        {
+            CimInstanceProperties = new CimPropertyCollection(item);
+        }
+
+        public CimPropertyCollection CimInstanceProperties { get; }
+
+        /// <summary>A value as CIM gives it: embedded objects as instances, the rest as they are.</summary>
+        internal static object Wrap(object value)
+        {
+            switch (value)
+            {
+                case ManagementBaseObject item:
+                    return new CimInstance(item);
+                case ManagementBaseObject[] items:
+                    return items.Select(item => new CimInstance(item)).ToArray();
+                default:
+                    return value;
+            }
+        }
+
         public void Dispose() { }
     }
 
     public sealed class CimPropertyCollection
     {
-        public CimProperty this[string name] => throw new NotImplementedException();
+        readonly ManagementBaseObject _item;
+
+        internal CimPropertyCollection(ManagementBaseObject item)
+        {
+            _item = item;
+        }
+
+        /// <summary>The property, or null when the instance has none of that name.</summary>
+        public CimProperty this[string name] =>
+            _item.Properties.Find(name) is PropertyData found ? new CimProperty(CimInstance.Wrap(found.Value)) : null;
     }
 
     public sealed class CimProperty
     {
-        public object Value => throw new NotImplementedException();
+        internal CimProperty(object value)
+        {
+            Value = value;
+        }
+
+        public object Value { get; }
     }
 }
