@@ -370,10 +370,17 @@ namespace System.Management
 
     public static class ManagementDateTimeConverter
     {
-        /// <summary>A DMTF date (yyyymmddHHMMSS.mmmmmmsUUU, UUU minutes from UTC) as local time.</summary>
+        /// <summary>
+        /// A DMTF date (yyyymmddHHMMSS.mmmmmmsUUU, UUU minutes from UTC) as local time. Asterisks mark a field left out, as in
+        /// "20230516000000.******+***": no microseconds, and no UTC offset (the date is local time).
+        /// </summary>
         public static DateTime ToDateTime(string dmtfDate)
         {
-            var local = DateTime.ParseExact(dmtfDate.Substring(0, 21), "yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture);
+            var local = DateTime.ParseExact(dmtfDate.Substring(0, 21).Replace('*', '0'), "yyyyMMddHHmmss.ffffff", CultureInfo.InvariantCulture);
+            if (dmtfDate.EndsWith("***", StringComparison.Ordinal))
+            {
+                return DateTime.SpecifyKind(local, DateTimeKind.Local);
+            }
             var offset = int.Parse(dmtfDate.Substring(22), CultureInfo.InvariantCulture) * (dmtfDate[21] == '-' ? -1 : 1);
             return DateTime.SpecifyKind(local.AddMinutes(-offset), DateTimeKind.Utc).ToLocalTime();
         }
