@@ -299,7 +299,7 @@ namespace QuabeNix.GalmeVia
                                                     WriteLog("\t{0}".FormatWith(@"GetLockStatus"));
 
                                                     // to determine the lock status, we need to call GetLockStatus function
-                                                    isLocked = Wmi.CallMethod(moVE, "GetLockStatus")?.Reflect().AsBool() ?? false;
+                                                    isLocked = Wmi.CallMethod(moVE, "GetLockStatus")?["LockStatus"].Reflect().AsBool() ?? false;
 
                                                     WriteLog("\t{0}".FormatWith(@"GetEncryptionMethod"));
                                                     // to get the encryption method, we need to call GetEncryptionMethod
