@@ -1,6 +1,7 @@
 // Stand-in for the WMI repository of the Windows host: the classes, instances and method results of wmi.json in the
 // machine folder, as { "namespace": { "Class": { "keys": [...], "types": { "Prop": "uint16[]" }, "instances": [...],
-// "methods": {...} } } }. Values keep the types System.Management gives; a datetime is a DMTF string.
+// "methods": {...}, "delaySeconds": 0 } } }. Values keep the types System.Management gives; a datetime is a DMTF string.
+// "delaySeconds" is how long the class's provider takes to answer a query.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
