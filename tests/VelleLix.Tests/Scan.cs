@@ -82,7 +82,10 @@ namespace VelleLix.Tests
         /// <summary>Starts VelleLix in a working folder with these arguments (none: the way it runs by itself).</summary>
         public string Start(string workingDirectory, params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = workingDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
+            // In a session of its own, as a program a Windows user starts; a container's shell may have none (session 0).
+            var start = new ProcessStartInfo("setsid") { WorkingDirectory = workingDirectory, RedirectStandardOutput = true, RedirectStandardError = true };
+            start.ArgumentList.Add("-w");
+            start.ArgumentList.Add("dotnet");
             start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VelleLix.dll"));
             foreach (var arg in args)
             {
