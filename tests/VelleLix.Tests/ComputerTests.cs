@@ -172,6 +172,17 @@ namespace VelleLix.Tests
         }
 
         [Fact]
+        public void OnArm64EveryProcessorIsArm64()
+        {
+            using (var scan = Machine("Computer"))
+            {
+                scan.Environment["PROCESSOR_ARCHITECTURE"] = "ARM64";
+                scan.Run();
+                Assert.Equal("64-bit (ARM64)", scan.Rows("select * from Processors").Single()["Architecture"]);
+            }
+        }
+
+        [Fact]
         public void BootTimeWithoutBootEventIsLastBootUpTime()
         {
             Assert.Equal("2024-04-30 22:00:00", Computer(Wmi)["BootTime"]);
