@@ -4,13 +4,14 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text.Json.Nodes;
 
 namespace WindowsHost
 {
     internal static class Host
     {
-        static readonly ConcurrentDictionary<string, JsonNode> Documents = new ConcurrentDictionary<string, JsonNode>();
+        static readonly ConcurrentDictionary<string, object> Documents = new ConcurrentDictionary<string, object>();
 
         public static string Folder
         {
@@ -27,12 +28,16 @@ namespace WindowsHost
 
         public static string PathOf(string name) => Path.Combine(Folder, name);
 
+        /// <summary>A file of the machine folder, read once by <paramref name="read"/> from its full path.</summary>
+        public static T Load<T>(string name, Func<string, T> read) => (T)Documents.GetOrAdd(Path.GetFullPath(PathOf(name)), item => read(item));
+
         /// <summary>A JSON file of the machine folder, read once; null when the machine has no such file.</summary>
-        public static JsonNode Json(string name)
-        {
-            var path = Path.GetFullPath(PathOf(name));
-            return Documents.GetOrAdd(path, item => File.Exists(item) ? JsonNode.Parse(Expand(File.ReadAllText(item))) : null);
-        }
+        public static JsonNode Json(string name) => Load(name, path => File.Exists(path) ? JsonNode.Parse(Expand(File.ReadAllText(path))) : null);
+
+        /// <summary>The objects of a JSON array file of the machine folder; none when the machine has no such file.</summary>
+        public static JsonObject[] Objects(string name) => (Json(name) as JsonArray)?.Cast<JsonObject>().ToArray() ?? new JsonObject[0];
+
+        public static string Text(JsonObject item, string name) => item[name]?.GetValue<string>() ?? string.Empty;
 
         /// <summary>
         /// The machine's own name stands where a description writes %COMPUTERNAME%, and the logon session of this

@@ -17,42 +17,24 @@ namespace Microsoft.Management.Infrastructure
         public void Dispose() { }
     }
 
-    public sealed class CimMethodParametersCollection { }
+    /// <summary>A method's parameters; the out-parameters are read as an instance's properties are.</summary>
+    public sealed class CimMethodParametersCollection : CimPropertyCollection
+    {
+        internal CimMethodParametersCollection(ManagementBaseObject parameters) : base(parameters)
+        {
+        }
+    }
 
     public sealed class CimMethodResult : IDisposable
     {
         internal CimMethodResult(ManagementBaseObject outParameters)
         {
-            OutParameters = new CimMethodResultParameterCollection(outParameters);
+            OutParameters = new CimMethodParametersCollection(outParameters);
         }
 
-        public CimMethodResultParameterCollection OutParameters { get; }
+        public CimMethodParametersCollection OutParameters { get; }
 
         public void Dispose() { }
-    }
-
-    public sealed class CimMethodResultParameterCollection
-    {
-        readonly ManagementBaseObject _parameters;
-
-        internal CimMethodResultParameterCollection(ManagementBaseObject parameters)
-        {
-            _parameters = parameters;
-        }
-
-        /// <summary>The out-parameter, or null when the method has none of that name.</summary>
-        public CimMethodParameter this[string name] =>
-            _parameters.Properties.Find(name) is PropertyData found ? new CimMethodParameter(CimInstance.Wrap(found.Value)) : null;
-    }
-
-    public sealed class CimMethodParameter
-    {
-        internal CimMethodParameter(object value)
-        {
-            Value = value;
-        }
-
-        public object Value { get; }
     }
 
     public sealed class CimInstance : IDisposable
@@ -81,7 +63,7 @@ namespace Microsoft.Management.Infrastructure
         public void Dispose() { }
     }
 
-    public sealed class CimPropertyCollection
+    public class CimPropertyCollection
     {
         readonly ManagementBaseObject _item;
 

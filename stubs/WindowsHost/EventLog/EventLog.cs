@@ -37,7 +37,7 @@ namespace System.Diagnostics
             {
                 throw new ArgumentException("Source property was not set before writing to the event log.");
             }
-            var logs = JsonNode.Parse(Host.Json(FileName)?.ToJsonString() ?? "{}").AsObject();
+            var logs = Host.Json(FileName)?.DeepClone().AsObject() ?? new JsonObject();
             if (!(logs[_logName] is JsonArray entries))
             {
                 logs[_logName] = entries = new JsonArray();
@@ -68,8 +68,6 @@ namespace System.Diagnostics
             _entries = entries;
         }
 
-        public int Count => _entries.Count;
-
         public IEnumerator GetEnumerator() => _entries.GetEnumerator();
     }
 
@@ -79,19 +77,13 @@ namespace System.Diagnostics
         {
             InstanceId = entry["InstanceId"]?.GetValue<long>() ?? 0;
             Source = entry["Source"]?.GetValue<string>();
-            Message = entry["Message"]?.GetValue<string>();
             TimeGenerated = DateTime.Parse(entry["TimeGenerated"]?.GetValue<string>() ?? "0001-01-01", CultureInfo.InvariantCulture);
-            EntryType = Enum.Parse<EventLogEntryType>(entry["EntryType"]?.GetValue<string>() ?? "Information");
         }
 
         public long InstanceId { get; }
 
         public string Source { get; }
 
-        public string Message { get; }
-
         public DateTime TimeGenerated { get; }
-
-        public EventLogEntryType EntryType { get; }
     }
 }

@@ -12,7 +12,6 @@ namespace System.Management
 {
     public enum ManagementStatus
     {
-        NoError = 0,
         Failed = unchecked((int)0x80041001),
         NotFound = unchecked((int)0x80041002),
         InvalidParameter = unchecked((int)0x80041008),
@@ -44,8 +43,6 @@ namespace System.Management
         public string Name { get; }
 
         public object Value { get; set; }
-
-        public bool IsArray => Value is Array;
     }
 
     public sealed class PropertyDataCollection : IEnumerable<PropertyData>
@@ -57,11 +54,7 @@ namespace System.Management
             _items = items;
         }
 
-        public int Count => _items.Count;
-
-        public PropertyData this[string name] =>
-            _items.FirstOrDefault(item => item.Name.Equals(name, StringComparison.OrdinalIgnoreCase))
-            ?? throw new ManagementException(ManagementStatus.NotFound, "Not found " + name);
+        public PropertyData this[string name] => Find(name) ?? throw new ManagementException(ManagementStatus.NotFound, "Not found " + name);
 
         internal PropertyData Find(string name) => _items.FirstOrDefault(item => item.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
@@ -101,8 +94,6 @@ namespace System.Management
             }
         }
 
-        public object GetPropertyValue(string propertyName) => this[propertyName];
-
         public void Dispose()
         {
         }
@@ -141,13 +132,8 @@ namespace System.Management
         {
             _class = wmiClass;
             _instance = instance;
-            var path = instance == null ? @"\\" + Environment.MachineName + @"\" + wmiClass.Namespace + ":" + wmiClass.Name : wmiClass.Path(instance);
-            Path = new ManagementPath(path);
-            SystemProperties.Add(new PropertyData("__CLASS", wmiClass.Name));
-            SystemProperties.Add(new PropertyData("__NAMESPACE", wmiClass.Namespace));
-            SystemProperties.Add(new PropertyData("__SERVER", Environment.MachineName));
-            SystemProperties.Add(new PropertyData("__PATH", instance == null ? null : path));
-            SystemProperties.Add(new PropertyData("__RELPATH", instance == null ? null : wmiClass.RelativePath(instance)));
+            Path = new ManagementPath(wmiClass.Path(instance));
+            SystemProperties.Add(new PropertyData("__PATH", instance == null ? null : Path.Path));
         }
 
         /// <summary>Reads the object at <see cref="Path"/>.</summary>
@@ -161,12 +147,12 @@ namespace System.Management
             var keys = Path.Keys;
             var instance = keys == null
                 ? null
-                : wmiClass.Instances.FirstOrDefault(item => keys.All(key => WmiRepository.Matches(
-                    WmiRepository.Convert(item.FirstOrDefault(pair => pair.Key.Equals(key.Key, StringComparison.OrdinalIgnoreCase)).Value, wmiClass.Types.GetValueOrDefault(key.Key)),
-                    key.Value)))
+                : wmiClass.Instances.FirstOrDefault(item => keys.All(key => WmiRepository.Matches(wmiClass.Value(item, key.Key), key.Value)))
                   ?? throw new ManagementException(ManagementStatus.NotFound, "Not found " + Path.Path);
-            var created = instance == null ? null : wmiClass.Create(instance, null);
-            created?.Properties.ToList().ForEach(Properties.Add);
+            if (instance != null)
+            {
+                wmiClass.Properties(instance, null).ForEach(Properties.Add);
+            }
             Bind(wmiClass, instance);
         }
 
@@ -221,8 +207,6 @@ namespace System.Management
             _items = items;
         }
 
-        public int Count => _items.Count;
-
         public IEnumerator<ManagementBaseObject> GetEnumerator() => _items.Cast<ManagementBaseObject>().GetEnumerator();
 
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -236,10 +220,6 @@ namespace System.Management
     public sealed class ManagementPath
     {
         static readonly Regex Parts = new Regex(@"^(?:\\\\(?<server>[^\\]+))?\\?(?:(?<namespace>[^:.""=]+):)?(?<relative>.*)$");
-
-        public ManagementPath()
-        {
-        }
 
         public ManagementPath(string path)
         {
@@ -268,7 +248,7 @@ namespace System.Management
 
         public string Server { get; set; }
 
-        public string NamespacePath { get; set; }
+        public string NamespacePath { get; private set; }
 
         public string RelativePath { get; private set; }
 
@@ -294,8 +274,6 @@ namespace System.Management
                     .ToList();
             }
         }
-
-        public override string ToString() => Path;
     }
 
     public sealed class ManagementScope

@@ -22,42 +22,40 @@ namespace System.Management
         public JsonObject Methods;
         public double DelaySeconds;
 
+        string[] _propertyNames;
+
         /// <summary>Every property the class has: those its types name, then those its instances hold.</summary>
-        public IEnumerable<string> PropertyNames =>
+        public IEnumerable<string> PropertyNames => _propertyNames ??=
             Types.Keys.Concat(Instances.SelectMany(item => item.Select(pair => pair.Key)))
                 .Where(item => !item.StartsWith("__", StringComparison.Ordinal))
-                .Distinct(StringComparer.OrdinalIgnoreCase);
+                .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
 
-        public ManagementObject Create(JsonObject instance, IEnumerable<string> selected)
-        {
-            var properties = new List<PropertyData>();
-            foreach (var name in selected ?? PropertyNames)
-            {
-                var canonical = PropertyNames.FirstOrDefault(item => item.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? name;
-                var node = instance.FirstOrDefault(item => item.Key.Equals(canonical, StringComparison.OrdinalIgnoreCase)).Value;
-                properties.Add(new PropertyData(canonical, WmiRepository.Convert(node, Types.GetValueOrDefault(canonical))));
-            }
-            return new ManagementObject(this, instance, properties);
-        }
+        public ManagementObject Create(JsonObject instance, IEnumerable<string> selected) => new ManagementObject(this, instance, Properties(instance, selected));
+
+        /// <summary>The selected properties of an instance (all when none are selected), named as the class names them.</summary>
+        public List<PropertyData> Properties(JsonObject instance, IEnumerable<string> selected) =>
+            (selected ?? PropertyNames).Select(name => PropertyNames.FirstOrDefault(item => item.Equals(name, StringComparison.OrdinalIgnoreCase)) ?? name)
+                .Select(name => new PropertyData(name, Value(instance, name))).ToList();
+
+        /// <summary>A property's value in an instance, as System.Management gives it.</summary>
+        public object Value(JsonObject instance, string property) =>
+            WmiRepository.Convert(instance.FirstOrDefault(item => item.Key.Equals(property, StringComparison.OrdinalIgnoreCase)).Value, Types.GetValueOrDefault(property));
 
         public string RelativePath(JsonObject instance)
         {
-            if (instance["__RELPATH"] != null)
-            {
-                return instance["__RELPATH"].GetValue<string>();
-            }
             if (Keys.Length == 0)
             {
                 return Name + "=@";
             }
             return Name + "." + string.Join(",", Keys.Select(key =>
             {
-                var value = WmiRepository.Convert(instance[key], Types.GetValueOrDefault(key));
+                var value = Value(instance, key);
                 return key + "=" + (value is string text ? "\"" + text.Replace(@"\", @"\\").Replace("\"", "\\\"") + "\"" : Convert.ToString(value, CultureInfo.InvariantCulture));
             }));
         }
 
-        public string Path(JsonObject instance) => @"\\" + Environment.MachineName + @"\" + Namespace + ":" + RelativePath(instance);
+        /// <summary>The path of an instance, or of the class itself for none.</summary>
+        public string Path(JsonObject instance) => @"\\" + Environment.MachineName + @"\" + Namespace + ":" + (instance == null ? Name : RelativePath(instance));
     }
 
     internal static class WmiRepository

@@ -98,11 +98,6 @@ namespace System.Management
         }
 
         public bool Matches(WmiClass wmiClass, System.Text.Json.Nodes.JsonObject instance) =>
-            Conditions.All(condition =>
-            {
-                var node = instance.FirstOrDefault(item => item.Key.Equals(condition.Property, StringComparison.OrdinalIgnoreCase)).Value;
-                var value = WmiRepository.Convert(node, wmiClass.Types.GetValueOrDefault(condition.Property));
-                return WmiRepository.Matches(value, condition.Value) == condition.Equal;
-            });
+            Conditions.All(condition => WmiRepository.Matches(wmiClass.Value(instance, condition.Property), condition.Value) == condition.Equal);
     }
 }

@@ -36,11 +36,7 @@ namespace Microsoft.Win32
 
     public static class Registry
     {
-        public static RegistryKey ClassesRoot => RegistryKey.OpenBaseKey(RegistryHive.ClassesRoot, RegistryView.Default);
-
         public static RegistryKey LocalMachine => RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Default);
-
-        public static RegistryKey Users => RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Default);
 
         /// <summary>A value by the full name of its key; null when the key is missing, the default when the value is.</summary>
         public static object GetValue(string keyName, string valueName, object defaultValue)

@@ -40,22 +40,10 @@ namespace WindowsHost
     {
         public static readonly string[] HiveNames = { "HKEY_CLASSES_ROOT", "HKEY_CURRENT_USER", "HKEY_LOCAL_MACHINE", "HKEY_USERS", "HKEY_CURRENT_CONFIG" };
 
-        static string _folder;
-        static Dictionary<string, RegistryNode> _hives;
-
         public static IEnumerable<string> Split(string path) =>
             (path ?? string.Empty).Replace('/', '\\').Split('\\', StringSplitOptions.RemoveEmptyEntries);
 
-        public static RegistryNode Hive(string name)
-        {
-            var folder = Host.Folder;
-            if (_hives == null || _folder != folder)
-            {
-                _hives = Load(Path.Combine(folder, "registry.reg"));
-                _folder = folder;
-            }
-            return _hives[HiveNames.First(item => item.Equals(name, StringComparison.OrdinalIgnoreCase))];
-        }
+        public static RegistryNode Hive(string name) => Host.Load<Dictionary<string, RegistryNode>>("registry.reg", Load)[name];
 
         static Dictionary<string, RegistryNode> Load(string fileName)
         {

@@ -16,6 +16,7 @@ namespace System.ServiceProcess
     public class ServiceController : IDisposable
     {
         readonly string _name;
+        JsonObject _service;
 
         public ServiceController(string name)
         {
@@ -23,18 +24,19 @@ namespace System.ServiceProcess
         }
 
         public static ServiceController[] GetServices() =>
-            ServiceDatabase.All.Select(item => new ServiceController(ServiceDatabase.Text(item, "Name"))).ToArray();
+            ServiceDatabase.All.Select(item => new ServiceController(Host.Text(item, "Name"))).ToArray();
 
-        JsonObject Service => ServiceDatabase.Find(_name)
+        // Read once, as Windows' controller reads its service's status until it is refreshed.
+        JsonObject Service => _service ??= ServiceDatabase.Find(_name)
                               ?? throw new InvalidOperationException("Service " + _name + " was not found on computer '.'.", new Win32Exception(1060));
 
-        public string ServiceName => ServiceDatabase.Text(Service, "Name");
+        public string ServiceName => Host.Text(Service, "Name");
 
-        public string DisplayName => ServiceDatabase.Text(Service, "DisplayName");
+        public string DisplayName => Host.Text(Service, "DisplayName");
 
         public bool CanPauseAndContinue => ServiceDatabase.Value<bool>(Service, "CanPauseAndContinue");
 
-        public ServiceControllerStatus Status => Enum.Parse<ServiceControllerStatus>(ServiceDatabase.Text(Service, "Status"));
+        public ServiceControllerStatus Status => Enum.Parse<ServiceControllerStatus>(Host.Text(Service, "Status"));
 
         public void Dispose() { }
     }

@@ -5,7 +5,6 @@
 // Disabled; OpenError and ConfigError are the Windows error codes with which opening the service or reading its
 // configuration fails (such as 5, access denied).
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Nodes;
 
@@ -13,11 +12,9 @@ namespace WindowsHost
 {
     internal static class ServiceDatabase
     {
-        public static List<JsonObject> All => (Host.Json("services.json") as JsonArray)?.Cast<JsonObject>().ToList() ?? new List<JsonObject>();
+        public static JsonObject[] All => Host.Objects("services.json");
 
-        public static JsonObject Find(string name) => All.FirstOrDefault(item => Text(item, "Name").Equals(name, StringComparison.OrdinalIgnoreCase));
-
-        public static string Text(JsonObject service, string name) => service[name]?.GetValue<string>() ?? string.Empty;
+        public static JsonObject Find(string name) => All.FirstOrDefault(item => Host.Text(item, "Name").Equals(name, StringComparison.OrdinalIgnoreCase));
 
         public static T Value<T>(JsonObject service, string name) => service[name] == null ? default : service[name].GetValue<T>();
     }

@@ -39,15 +39,15 @@ namespace QuabeNix
         {
             if (!Devices.Sets.TryGetValue(deviceInfoSet, out var members))
             {
-                return Devices.Fail(Devices.ERROR_INVALID_HANDLE);
+                return Devices.Fail(ERROR_INVALID_HANDLE);
             }
             if (deviceInfoData.cbSize != Marshal.SizeOf<SP_DEVINFO_DATA>())
             {
-                return Devices.Fail(Devices.ERROR_INVALID_USER_BUFFER);
+                return Devices.Fail(ERROR_INVALID_USER_BUFFER);
             }
             if (memberIndex < 0 || memberIndex >= members.Length)
             {
-                return Devices.Fail(Devices.ERROR_NO_MORE_ITEMS);
+                return Devices.Fail(ERROR_NO_MORE_ITEMS);
             }
             deviceInfoData.DevInst = (uint)members[memberIndex];
             deviceInfoData.ClassGuid = Guid.TryParse(Devices.Text(Devices.Of(members[memberIndex]), "ClassGuid"), out var guid) ? guid : Guid.Empty;
@@ -71,7 +71,7 @@ namespace QuabeNix
             var value = name == null ? null : Devices.Text(device, name);
             if (value == null)
             {
-                return Devices.Fail(Devices.ERROR_INVALID_DATA);
+                return Devices.Fail(ERROR_INVALID_DATA);
             }
             propertyRegDataType = Devices.REG_SZ;
             return Devices.Write(value, propertyBuffer, propertyBufferSize, ref requiredSize);
@@ -110,15 +110,13 @@ namespace QuabeNix
         static class Devices
         {
             public const int DIGCF_PRESENT = 0x2, REG_SZ = 1;
-            public const int ERROR_INVALID_HANDLE = 6, ERROR_INVALID_DATA = 13, ERROR_INVALID_PARAMETER = 87, ERROR_INSUFFICIENT_BUFFER = 122,
-                ERROR_NO_MORE_ITEMS = 259, ERROR_INVALID_USER_BUFFER = 1784;
             public const int CR_INVALID_DEVNODE = 0x5, CR_INVALID_FLAG = 0xB, CR_NO_SUCH_DEVINST = 0xD;
 
             /// <summary>The devnodes of each device information set.</summary>
             public static readonly ConcurrentDictionary<IntPtr, int[]> Sets = new ConcurrentDictionary<IntPtr, int[]>();
             public static long LastSet = 0x4000;
 
-            public static JsonObject[] All => (Host.Json("devices.json") as JsonArray)?.Cast<JsonObject>().ToArray() ?? new JsonObject[0];
+            public static JsonObject[] All => Host.Objects("devices.json");
 
             public static JsonObject Of(int devInst) => devInst >= 1 && devInst <= All.Length ? All[devInst - 1] : null;
 
@@ -157,7 +155,7 @@ namespace QuabeNix
 
             public static int Fail(int error)
             {
-                Marshal.SetLastPInvokeError(error);
+                Win32.Fail(error);
                 return NativeMethods.FALSE;
             }
         }

@@ -11,11 +11,8 @@ namespace QuabeNix
 {
     public static partial class Win32
     {
-        public static readonly UIntPtr HKEY_CLASSES_ROOT = new UIntPtr(0x80000000u);
         public static readonly UIntPtr HKEY_LOCAL_MACHINE = new UIntPtr(0x80000002u);
         public static readonly UIntPtr HKEY_USERS = new UIntPtr(0x80000003u);
-
-        const int ERROR_SUCCESS = 0, ERROR_FILE_NOT_FOUND = 2, ERROR_INVALID_HANDLE = 6, ERROR_MORE_DATA = 234, ERROR_NO_MORE_ITEMS = 259;
 
         static readonly ConcurrentDictionary<UIntPtr, RegistryNode> OpenKeys = new ConcurrentDictionary<UIntPtr, RegistryNode>();
         static long _lastKey = 0x1000;
@@ -24,7 +21,6 @@ namespace QuabeNix
         {
             if (key == HKEY_LOCAL_MACHINE) return RegistryStore.Hive("HKEY_LOCAL_MACHINE");
             if (key == HKEY_USERS) return RegistryStore.Hive("HKEY_USERS");
-            if (key == HKEY_CLASSES_ROOT) return RegistryStore.Hive("HKEY_CLASSES_ROOT");
             return OpenKeys.TryGetValue(key, out var node) ? node : null;
         }
 
@@ -110,23 +106,8 @@ namespace QuabeNix
             }
             lpClass?.Clear();
             lpcClass = 0;
-            WriteCount(lpcSubKeys, node.Children.Count);
-            WriteCount(lpcMaxSubKeyLen, node.Children.Select(item => item.Name.Length).DefaultIfEmpty().Max());
-            WriteCount(lpcMaxClassLen, 0);
-            WriteCount(lpcValues, node.Values.Count);
-            WriteCount(lpcMaxValueNameLen, node.Values.Select(item => item.Name.Length).DefaultIfEmpty().Max());
-            WriteCount(lpcMaxValueLen, node.Values.Select(item => item.Data.Length).DefaultIfEmpty().Max());
-            WriteCount(lpcbSecurityDescriptor, 0);
             lpftLastWriteTime = node.LastWriteTime.ToFileTimeUtc();
             return ERROR_SUCCESS;
-        }
-
-        static void WriteCount(IntPtr target, int value)
-        {
-            if (target != IntPtr.Zero)
-            {
-                System.Runtime.InteropServices.Marshal.WriteInt32(target, value);
-            }
         }
     }
 }

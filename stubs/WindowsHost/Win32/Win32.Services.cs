@@ -46,7 +46,6 @@ namespace QuabeNix
             public IntPtr pReserved;
         }
 
-        const int ERROR_INSUFFICIENT_BUFFER = 122, ERROR_INVALID_LEVEL = 124, ERROR_SERVICE_DOES_NOT_EXIST = 1060;
         const uint SERVICE_WIN32_OWN_PROCESS = 0x10, SERVICE_ERROR_NORMAL = 1;
         static readonly string[] StartTypes = { "Boot", "System", "Automatic", "Manual", "Disabled" };
 
@@ -63,22 +62,16 @@ namespace QuabeNix
 
         static JsonObject ServiceOf(IntPtr handle) => ServiceHandles.TryGetValue(handle, out var target) ? target as JsonObject : null;
 
-        static bool Fail(int error)
-        {
-            Marshal.SetLastPInvokeError(error);
-            return false;
-        }
-
         public static IntPtr OpenSCManager(string machineName, string databaseName, uint desiredAccess) => NewServiceHandle(ServiceDatabase.All);
 
         public static IntPtr OpenService(IntPtr scManager, string serviceName, SERVICE_ACCESS desiredAccess)
         {
-            if (!ServiceHandles.TryGetValue(scManager, out var manager) || !(manager is List<JsonObject> services))
+            if (!ServiceHandles.TryGetValue(scManager, out var manager) || !(manager is JsonObject[]))
             {
                 Fail(ERROR_INVALID_HANDLE);
                 return IntPtr.Zero;
             }
-            var service = services.FirstOrDefault(item => ServiceDatabase.Text(item, "Name").Equals(serviceName, StringComparison.OrdinalIgnoreCase));
+            var service = ServiceDatabase.Find(serviceName);
             var error = service == null ? ERROR_SERVICE_DOES_NOT_EXIST : ServiceDatabase.Value<int>(service, "OpenError");
             if (error != 0)
             {
@@ -104,11 +97,11 @@ namespace QuabeNix
             }
             var strings = new[]
             {
-                (Field: nameof(QUERY_SERVICE_CONFIG.lpBinaryPathName), Text: ServiceDatabase.Text(entry, "BinaryPath")),
+                (Field: nameof(QUERY_SERVICE_CONFIG.lpBinaryPathName), Text: Host.Text(entry, "BinaryPath")),
                 (Field: nameof(QUERY_SERVICE_CONFIG.lpLoadOrderGroup), Text: string.Empty),
                 (Field: nameof(QUERY_SERVICE_CONFIG.lpDependencies), Text: "\0"),
-                (Field: nameof(QUERY_SERVICE_CONFIG.lpServiceStartName), Text: ServiceDatabase.Text(entry, "Account")),
-                (Field: nameof(QUERY_SERVICE_CONFIG.lpDisplayName), Text: ServiceDatabase.Text(entry, "DisplayName"))
+                (Field: nameof(QUERY_SERVICE_CONFIG.lpServiceStartName), Text: Host.Text(entry, "Account")),
+                (Field: nameof(QUERY_SERVICE_CONFIG.lpDisplayName), Text: Host.Text(entry, "DisplayName"))
             };
             var size = Marshal.SizeOf<QUERY_SERVICE_CONFIG>();
             bytesNeeded = (uint)(size + strings.Sum(item => (item.Text.Length + 1) * 2));
@@ -116,21 +109,19 @@ namespace QuabeNix
             {
                 return Fail(ERROR_INSUFFICIENT_BUFFER);
             }
-            Marshal.WriteInt32(buffer, Offset(nameof(QUERY_SERVICE_CONFIG.dwServiceType)), (int)SERVICE_WIN32_OWN_PROCESS);
-            Marshal.WriteInt32(buffer, Offset(nameof(QUERY_SERVICE_CONFIG.dwStartType)), Array.IndexOf(StartTypes, ServiceDatabase.Text(entry, "StartType")));
-            Marshal.WriteInt32(buffer, Offset(nameof(QUERY_SERVICE_CONFIG.dwErrorControl)), (int)SERVICE_ERROR_NORMAL);
-            Marshal.WriteInt32(buffer, Offset(nameof(QUERY_SERVICE_CONFIG.dwTagId)), 0);
+            Marshal.StructureToPtr(new QUERY_SERVICE_CONFIG
+            {
+                dwServiceType = SERVICE_WIN32_OWN_PROCESS,
+                dwStartType = (uint)Array.IndexOf(StartTypes, Host.Text(entry, "StartType")),
+                dwErrorControl = SERVICE_ERROR_NORMAL
+            }, buffer, false);
+            var end = buffer + size;
             foreach (var item in strings)
             {
-                var chars = (item.Text + "\0").ToCharArray();
-                Marshal.WriteIntPtr(buffer, Offset(item.Field), buffer + size);
-                Marshal.Copy(chars, 0, buffer + size, chars.Length);
-                size += chars.Length * 2;
+                Marshal.WriteIntPtr(buffer + (int)Marshal.OffsetOf<QUERY_SERVICE_CONFIG>(item.Field), Append(ref end, item.Text));
             }
             return true;
         }
-
-        static int Offset(string field) => (int)Marshal.OffsetOf<QUERY_SERVICE_CONFIG>(field);
 
         /// <summary>
         /// Writes SERVICE_DELAYED_AUTO_START_INFO (level 3) or SERVICE_TRIGGER_INFO (level 8) into the buffer. The

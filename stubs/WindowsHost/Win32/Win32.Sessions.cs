@@ -71,13 +71,9 @@ namespace QuabeNix
             public long LoginTime;
         }
 
-        const int ERROR_CTX_WINSTATION_NOT_FOUND = 7022;
-
-        static JsonObject[] Logons => (Host.Json("sessions.json") as JsonArray)?.Cast<JsonObject>().ToArray() ?? new JsonObject[0];
+        static JsonObject[] Logons => Host.Objects("sessions.json");
 
         static uint SessionIdOf(JsonObject logon) => logon["SessionId"].GetValue<uint>();
-
-        static string TextOf(JsonObject logon, string name) => logon[name]?.GetValue<string>() ?? string.Empty;
 
         static JsonObject[] WtsSessions => Logons.GroupBy(SessionIdOf).Select(item => item.First()).ToArray();
 
@@ -98,7 +94,7 @@ namespace QuabeNix
             return true;
         }
 
-        static WTS_CONNECTSTATE_CLASS StateOf(JsonObject session) => Enum.Parse<WTS_CONNECTSTATE_CLASS>("WTS" + TextOf(session, "State"));
+        static WTS_CONNECTSTATE_CLASS StateOf(JsonObject session) => Enum.Parse<WTS_CONNECTSTATE_CLASS>("WTS" + Host.Text(session, "State"));
 
         public static bool WTSQuerySessionInformation(IntPtr server, uint sessionId, WTS_INFO_CLASS infoClass, out IntPtr buffer, out uint bytesReturned)
         {
@@ -107,14 +103,13 @@ namespace QuabeNix
             var session = WtsSessions.FirstOrDefault(item => SessionIdOf(item) == sessionId);
             if (session == null)
             {
-                Marshal.SetLastPInvokeError(ERROR_CTX_WINSTATION_NOT_FOUND);
-                return false;
+                return Fail(ERROR_CTX_WINSTATION_NOT_FOUND);
             }
             switch (infoClass)
             {
                 case WTS_INFO_CLASS.WTSUserName:
                 case WTS_INFO_CLASS.WTSDomainName:
-                    var text = TextOf(session, infoClass == WTS_INFO_CLASS.WTSUserName ? "UserName" : "Domain");
+                    var text = Host.Text(session, infoClass == WTS_INFO_CLASS.WTSUserName ? "UserName" : "Domain");
                     buffer = Marshal.StringToHGlobalUni(text);
                     bytesReturned = (uint)(text.Length + 1) * 2;
                     return true;
@@ -153,8 +148,8 @@ namespace QuabeNix
             var wmi = new ManagementObjectSearcher(@"root\cimv2", "select LogonType, StartTime, AuthenticationPackage from Win32_LogonSession where LogonId = '" + logonId + "'").Get().FirstOrDefault();
             var strings = new[]
             {
-                (nameof(SECURITY_LOGON_SESSION_DATA.Username), TextOf(logon, "UserName")),
-                (nameof(SECURITY_LOGON_SESSION_DATA.LoginDomain), TextOf(logon, "Domain")),
+                (nameof(SECURITY_LOGON_SESSION_DATA.Username), Host.Text(logon, "UserName")),
+                (nameof(SECURITY_LOGON_SESSION_DATA.LoginDomain), Host.Text(logon, "Domain")),
                 (nameof(SECURITY_LOGON_SESSION_DATA.AuthenticationPackage), wmi?["AuthenticationPackage"] as string ?? string.Empty)
             };
             var sid = BinarySid(logon["Sid"]?.GetValue<string>());
@@ -178,9 +173,7 @@ namespace QuabeNix
                 var target = block + (int)Marshal.OffsetOf<SECURITY_LOGON_SESSION_DATA>(field);
                 Marshal.WriteInt16(target, (short)(text.Length * 2));
                 Marshal.WriteInt16(target + 2, (short)(text.Length * 2 + 2));
-                Marshal.WriteIntPtr(target + (int)Marshal.OffsetOf<LSA_UNICODE_STRING>(nameof(LSA_UNICODE_STRING.Buffer)), end);
-                Marshal.Copy((text + "\0").ToCharArray(), 0, end, text.Length + 1);
-                end += (text.Length + 1) * 2;
+                Marshal.WriteIntPtr(target + (int)Marshal.OffsetOf<LSA_UNICODE_STRING>(nameof(LSA_UNICODE_STRING.Buffer)), Append(ref end, text));
             }
             sessionData = block;
             return NtStatus.Success;
