@@ -15,10 +15,15 @@ namespace VelleLix.Tests
             return scan;
         }
 
-        static void Add(Scan scan, int scannerId, string name, string fileName)
+        /// <summary>Adds a PowerShell scanner, and writes its script file when there is a script.</summary>
+        static void Add(Scan scan, int scannerId, string name, string fileName, string script = null)
         {
             scan.Execute("insert into Scanners (ScannerId, Type, Name) values (@0, 'PowerShell', @1)", scannerId, name);
             scan.Execute("insert into PowerShellScanners (ScannerId, Name, FileName, Parameters, RowLimit) values (@0, @1, @2, '', 0)", scannerId, name, fileName);
+            if (script != null)
+            {
+                Write(scan, fileName, script);
+            }
         }
 
         static string[] Values(Scan scan, int scannerId) => scan.Lines(
@@ -48,8 +53,7 @@ namespace VelleLix.Tests
             using (var scan = Uptime("param($Count) 1..$Count"))
             {
                 scan.Execute("update PowerShellScanners set Parameters = '-Count 5', RowLimit = 3");
-                Add(scan, 19, "Words", "Words.ps1");
-                Write(scan, "Words.ps1", "'a', 'b'");
+                Add(scan, 19, "Words", "Words.ps1", "'a', 'b'");
 
                 scan.Run();
 
@@ -65,8 +69,7 @@ namespace VelleLix.Tests
             const string computed = "| Add-Member -PassThru ScriptProperty Computed { 'c' }";
             using (var scan = Uptime("[pscustomobject]@{ Name = 'first'; Wait = " + handle + " }\n[pscustomobject]@{ Name = 'second' } " + computed))
             {
-                Add(scan, 19, "Selected", "Selected.ps1");
-                Write(scan, "Selected.ps1", "[pscustomobject]@{ Name = 'first' } " + computed);
+                Add(scan, 19, "Selected", "Selected.ps1", "[pscustomobject]@{ Name = 'first' } " + computed);
 
                 scan.Run();
 
@@ -97,12 +100,9 @@ namespace VelleLix.Tests
         {
             using (var scan = Uptime("Write-Error 'disk is gone'"))
             {
-                Add(scan, 19, "Broken", "Broken.ps1");
-                Write(scan, "Broken.ps1", "'fine'\n$total = (1 +\n}");
-                Add(scan, 20, "Thrown", "Thrown.ps1");
-                Write(scan, "Thrown.ps1", "'fine'\nthrow 'stopped'");
-                Add(scan, 21, "Last", "Last.ps1");
-                Write(scan, "Last.ps1", "'last'");
+                Add(scan, 19, "Broken", "Broken.ps1", "'fine'\n$total = (1 +\n}");
+                Add(scan, 20, "Thrown", "Thrown.ps1", "'fine'\nthrow 'stopped'");
+                Add(scan, 21, "Last", "Last.ps1", "'last'");
 
                 scan.Run();
 

@@ -26,8 +26,9 @@ namespace VelleLix.Tests
 'Version'='1.0'
 ";
 
-        const string Query = "select p.Hive, p.PathName, e.Name, e.EntryType, e.Value from RegistryScannerEntries s join RegistryEntries e on e.RegistryEntryId = s.RegistryEntryId " +
-                             "join RegistryPaths p on p.RegistryPathId = e.RegistryPathId where s.ScannerId = @0 order by p.PathName, e.Name";
+        static string Entries(int scannerId, string columns = "p.Hive, p.PathName, e.Name, e.EntryType, e.Value") =>
+            "select " + columns + " from RegistryScannerEntries s join RegistryEntries e on e.RegistryEntryId = s.RegistryEntryId " +
+            "join RegistryPaths p on p.RegistryPathId = e.RegistryPathId where s.ScannerId = " + scannerId + " order by p.PathName, e.Name";
 
         const string Data = @"Windows Registry Editor Version 5.00
 
@@ -68,8 +69,8 @@ namespace VelleLix.Tests
                     @"SOFTWARE\Data|(default)|1|Default text", @"SOFTWARE\Data|Big|11|10000000000", @"SOFTWARE\Data|Blob|3|01 AB FF",
                     @"SOFTWARE\Data|List|7|a+b&c%26d", @"SOFTWARE\Data|Path|2|C:\x", @"SOFTWARE\Deep|(default)|-1|", @"SOFTWARE\Deep\A|(default)|-1|",
                     @"SOFTWARE\Deep\A\B|Found|1|yes"
-                }, scan.Lines(Query.Replace("p.Hive, ", "").Replace("@0", "17")));
-                Assert.Equal(2, scan.Rows(Query.Replace("@0", "19")).Count);
+                }, scan.Lines(Entries(17, "p.PathName, e.Name, e.EntryType, e.Value")));
+                Assert.Equal(2, scan.Rows(Entries(19)).Count);
             }
         }
 
@@ -83,7 +84,7 @@ namespace VelleLix.Tests
                 scan.Run();
 
                 Assert.Equal(new[] { @"HKEY_LOCAL_MACHINE|SOFTWARE\Vendor\Editor|Version|1|2.1.0", @"HKEY_LOCAL_MACHINE|SOFTWARE\Vendor\Tools|version|4|5" },
-                    scan.Lines(Query.Replace("@0", "17")));
+                    scan.Lines(Entries(17)));
             }
         }
     }

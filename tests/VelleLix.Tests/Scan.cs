@@ -70,14 +70,14 @@ namespace VelleLix.Tests
                 command.CommandText = sql;
                 for (var i = 0; i < args.Length; i++)
                 {
-                    command.Parameters.AddWithValue("@" + i, args[i] ?? DBNull.Value);
+                    command.Parameters.AddWithValue("@" + i, args[i]);
                 }
                 command.ExecuteNonQuery();
             }
         }
 
-        /// <summary>Starts VelleLix in the scan folder; with no arguments it is given the database and the log file.</summary>
-        public string Run(params string[] args) => Start(Folder, args.Length == 0 ? new[] { Database, LogFile } : args);
+        /// <summary>Starts VelleLix in the scan folder on the database and the log file.</summary>
+        public string Run() => Start(Folder, Database, LogFile);
 
         /// <summary>Starts VelleLix in a working folder with these arguments (none: the way it runs by itself).</summary>
         public string Start(string workingDirectory, params string[] args)
@@ -113,12 +113,10 @@ namespace VelleLix.Tests
         public List<Dictionary<string, object>> Rows(string sql)
         {
             var copy = Path.Combine(Folder, "read.db");
-            using (var input = File.OpenRead(Database))
+            using (var input = new GZipStream(File.OpenRead(Database), CompressionMode.Decompress))
             using (var output = File.Create(copy))
             {
-                var gzip = input.ReadByte() == 0x1f;
-                input.Position = 0;
-                (gzip ? new GZipStream(input, CompressionMode.Decompress) : (Stream)input).CopyTo(output);
+                input.CopyTo(output);
             }
             using (var connection = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = copy, Pooling = false }.ToString()))
             {

@@ -29,25 +29,30 @@ namespace VelleLix.Tests
         // Its own logon session, alive while it runs.
         static Process NewSession(string program = "sleep") => Process.Start(new ProcessStartInfo("setsid", program + " 30"));
 
-        // SYSTEM is the console's user; dave logged on interactively at 7:30 in his session.
-        static Scan WithDave(Scan scan, Process bob, Process dave, string sessions) =>
-            scan.With("wmi.json", ComputerTests.Wmi.Replace(@"'UserName': 'CONTOSO\\alice'", @"'UserName': 'NT AUTHORITY\\SYSTEM'")
-                    .Replace("'LogonId': '1002'", "'LogonId': '1003', 'LogonType': 2, 'StartTime': '20240501073000.000000+000' }, { 'LogonId': '1002'"))
-                .With("sessions.json", sessions.Replace("4000000", bob.Id.ToString())
-                    .Replace("[", $"[ {{ 'SessionId': {dave.Id}, 'LogonId': 1003, 'UserName': 'dave', 'Domain': 'CONTOSO', 'State': 'Active', 'Sid': 'S-1-5-21-1-1003' }},"));
+        // Runs the scan while SYSTEM is the console's user, dave logged on interactively at 7:30 in a session of his own
+        // (running daveProgram) and bob in another.
+        static void RunWithDave(Scan scan, string sessions, string daveProgram = "sleep")
+        {
+            using (var dave = NewSession(daveProgram))
+            using (var bob = NewSession())
+            {
+                scan.With("wmi.json", ComputerTests.Wmi.Replace(@"'UserName': 'CONTOSO\\alice'", @"'UserName': 'NT AUTHORITY\\SYSTEM'")
+                        .Replace("'LogonId': '1002'", "'LogonId': '1003', 'LogonType': 2, 'StartTime': '20240501073000.000000+000' }, { 'LogonId': '1002'"))
+                    .With("sessions.json", sessions.Replace("4000000", bob.Id.ToString())
+                        .Replace("[", $"[ {{ 'SessionId': {dave.Id}, 'LogonId': 1003, 'UserName': 'dave', 'Domain': 'CONTOSO', 'State': 'Active', 'Sid': 'S-1-5-21-1-1003' }},"));
+                scan.Run();
+                dave.Kill();
+                bob.Kill();
+            }
+        }
 
         [Fact]
         public void CurrentUserIsTheFirstLoggedOnUserByPriorityNamedFromTheSettingsCache()
         {
-            using (var dave = NewSession())
-            using (var bob = NewSession())
             using (var scan = ComputerTests.Machine("UsersAndGroups"))
             {
-                WithDave(scan, bob, dave, ComputerTests.Sessions);
                 scan.Execute(@"insert into Settings values ('CurrentUser', 'CONTOSO\dave'), ('ADFirstName', 'Dave'), ('ADLastName', 'Doe'), ('ADDisplayName', 'Dave Doe')");
-                scan.Run();
-                dave.Kill();
-                bob.Kill();
+                RunWithDave(scan, ComputerTests.Sessions);
 
                 Assert.Equal(new[] { @"CONTOSO\dave|Dave|Doe|Dave Doe|" }, scan.Lines("select * from CurrentUser"));
             }
@@ -61,14 +66,7 @@ namespace VelleLix.Tests
                 // A process named LogonUI in dave's session: Windows' lock screen.
                 var logonUI = Path.Combine(scan.Folder, "LogonUI");
                 File.Copy("/bin/sleep", logonUI);
-                using (var dave = NewSession(logonUI))
-                using (var bob = NewSession())
-                {
-                    WithDave(scan, bob, dave, ComputerTests.Sessions.Replace("'Active'", "'Disconnected'"));
-                    scan.Run();
-                    dave.Kill();
-                    bob.Kill();
-                }
+                RunWithDave(scan, ComputerTests.Sessions.Replace("'Active'", "'Disconnected'"), logonUI);
 
                 Assert.Equal(new[] { @"CONTOSO\dave (locked)" }, scan.Lines("select CurrentUser from CurrentUser"));
             }

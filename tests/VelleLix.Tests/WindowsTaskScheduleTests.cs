@@ -11,7 +11,7 @@ namespace VelleLix.Tests
 
         const string Columns = "Folder, TaskName, Status";
 
-        static string[] Scan(string tasks, string columns = "Folder, TaskName, NextRunTime, Status")
+        static string[] Scheduled(string tasks, string columns = "Folder, TaskName, NextRunTime, Status")
         {
             using (var scan = new Scan("WindowsTaskSchedules").With("tasks.json", tasks))
             {
@@ -28,7 +28,7 @@ namespace VelleLix.Tests
                 @"\|Nightly Backup|05/02/2030 13:00:00|Ready",
                 @"\|Cleanup|05/12/2030 08:05:00|Running",
                 @"\Microsoft\Windows\Defrag|ScheduledDefrag||Disabled"
-            }, Scan(Tasks));
+            }, Scheduled(Tasks));
         }
 
         [Fact]
@@ -37,9 +37,9 @@ namespace VelleLix.Tests
             Assert.Equal(new[]
             {
                 @"\|Nightly Backup|Ready", @"\|Cleanup|Running", @"\Microsoft\Windows\Defrag|ScheduledDefrag|Disabled"
-            }, Scan(Tasks.Replace("'en'", "'fr', 'columns': [30, 25, 15]"), Columns));
+            }, Scheduled(Tasks.Replace("'en'", "'fr', 'columns': [30, 25, 15]"), Columns));
             Assert.Equal(new[] { @"\|Nightly Backup|CouldNotStart", @"\|Cleanup|Queued", @"\Microsoft\Windows\Defrag|ScheduledDefrag|Disabled" },
-                Scan(Tasks.Replace("'en'", "'nl'").Replace("Ready", "Could not start").Replace("Running", "Queued"), Columns));
+                Scheduled(Tasks.Replace("'en'", "'nl'").Replace("Ready", "Could not start").Replace("Running", "Queued"), Columns));
         }
     }
 }
