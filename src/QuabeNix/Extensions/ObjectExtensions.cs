@@ -112,7 +112,7 @@ namespace QuabeNix
 
         public static bool AsBool(this object value, bool defaultValue) => value.AsBool() ?? defaultValue;
 
-        /// <summary>A date from a DateTime, a WMI (DMTF) date string or a plain date string.</summary>
+        /// <summary>A date from a DateTime, a WMI (DMTF) date string or a plain date string (current culture first).</summary>
         public static DateTime? AsDateTime(this object value)
         {
             switch (value)
@@ -131,8 +131,9 @@ namespace QuabeNix
                         return null;
                     }
                 case string text:
-                    return DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out var parsed) ||
-                           DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out parsed)
+                    // Plain text comes from Windows' own programs (schtasks), in the user's regional format.
+                    return DateTime.TryParse(text, CultureInfo.CurrentCulture, DateTimeStyles.None, out var parsed) ||
+                           DateTime.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed)
                         ? (DateTime?)parsed
                         : null;
                 default:
