@@ -171,13 +171,13 @@ namespace QuabeNix.GalmeVia {
 
                         if (wmiMonitor != null) {
                             if (wmiMonitor["ManufacturerName"] is ushort[] manufacturer) {
-                                display.Manufacturer = string.Concat(manufacturer.Select(Convert.ToChar));
+                                display.Manufacturer = string.Concat(manufacturer.Select(Convert.ToChar)).TrimEnd('\0');
                             }
                             if (wmiMonitor["UserFriendlyName"] is ushort[] description) {
-                                display.Model = string.Concat(description.Select(Convert.ToChar));
+                                display.Model = string.Concat(description.Select(Convert.ToChar)).TrimEnd('\0');
                             }
                             if (wmiMonitor["SerialNumberId"] is ushort[] serialNumber) {
-                                display.SerialNumber = string.Concat(serialNumber.Select(Convert.ToChar));
+                                display.SerialNumber = string.Concat(serialNumber.Select(Convert.ToChar)).TrimEnd('\0');
                             }
                         }
 

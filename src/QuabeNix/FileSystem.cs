@@ -44,7 +44,7 @@ namespace QuabeNix
             }
         }
 
-        /// <summary>Quotes the program of a command line when its path holds spaces, such as C:\Program Files\A\b.exe /S.</summary>
+        /// <summary>Quotes the program of a command line when its path holds spaces, such as C:\Program Files\A\b.exe /S; a line without .exe stays as it is.</summary>
         public static string AddQuotesToCommandLine(string commandLine)
         {
             var value = commandLine.AsString().Trim();
@@ -53,7 +53,7 @@ namespace QuabeNix
                 return value;
             }
             var end = value.IndexOf(".exe", StringComparison.OrdinalIgnoreCase);
-            var program = end < 0 ? value : value.Substring(0, end + 4);
+            var program = end < 0 ? string.Empty : value.Substring(0, end + 4);
             return program.Contains(" ") ? "\"" + program + "\"" + value.Substring(program.Length) : value;
         }
     }

@@ -829,13 +829,13 @@ namespace QuabeNix.GalmeVia
 				switch (value.Value)
 				{
 					case 0: // Win32_OperatingSystem.DataExecutionPrevention_SupportPolicy = AlwaysOff
-						return DepPolicy.OptOut;
+						return DepPolicy.AlwaysOff;
 					case 1: // Win32_OperatingSystem.DataExecutionPrevention_SupportPolicy = AlwaysOn
-						return DepPolicy.OptIn;
+						return DepPolicy.AlwaysOn;
 					case 2: // Win32_OperatingSystem.DataExecutionPrevention_SupportPolicy = OptIn
-						return DepPolicy.OptInEnforced;
+						return DepPolicy.OptIn;
 					case 3: // Win32_OperatingSystem.DataExecutionPrevention_SupportPolicy = OptOut
-						return DepPolicy.OptOutEnforced;
+						return DepPolicy.OptOut;
 				}
 			}
 			return DepPolicy.Unknown;

@@ -1,3 +1,4 @@
+using System.Linq;
 using Xunit;
 
 namespace VelleLix.Tests
@@ -48,6 +49,21 @@ namespace VelleLix.Tests
                     @"Editor Pro 2.1.0|2.1.0|Vendor Ltd|2024-03-05 00:00:00|2024-03-05 10:00:00|MsiExec.exe /qn /norestart /X{1D2A6C3B-0001}|HKEY_LOCAL_MACHINE|SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{1D2A6C3B-0001}",
                     @"Notes|3.4|Notes Inc||2024-04-01 08:30:00|""C:\Users\alice\Notes App\remove.exe"" /S|HKEY_USERS|S-1-5-21-7-1001\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Notes"
                 }, scan.Lines("select Name, Version, Publisher, InstallDate, InstallDateTime, Uninstall, RegistryHive, RegistryPath from Applications order by Name"));
+            }
+        }
+
+        [Fact]
+        public void ACommandLineWithoutExeKeepsItsProgramAndArgumentsApart()
+        {
+            using (var scan = new Scan("Applications").With("registry.reg", Uninstall + @"
+[HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Tool]
+'DisplayName'='Tool'
+'UninstallString'='rundll32 tool.dll,Uninstall'
+"))
+            {
+                scan.Run();
+
+                Assert.Equal("rundll32 tool.dll,Uninstall", scan.Lines("select Uninstall from Applications where Name = 'Tool'").Single());
             }
         }
     }

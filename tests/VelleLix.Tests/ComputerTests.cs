@@ -129,7 +129,7 @@ namespace VelleLix.Tests
                     @"HKLM\SYSTEM\CurrentControlSet\Control\Session Manager\PendingFileRenameOperations contains..." + "\n\t" + @"\??\C:\a.tmp" + "\n|" +
                     @"WindowsDirectory=C:\Windows|" +
                     @"SystemDirectory=C:\Windows\system32|BootDevice=\Device\HarddiskVolume1|SystemLocale=English (United States)|DataExecutionPrevention=Available|" +
-                    @"DataExecutionPreventionPolicy=OptInEnforced|HalVersion=|BiosMode=Uefi|SecureBootState=Enabled|TpmState=Activated|TpmVersion=2.0|TpmManufacturer=IFX|" +
+                    @"DataExecutionPreventionPolicy=OptIn|HalVersion=|BiosMode=Uefi|SecureBootState=Enabled|TpmState=Activated|TpmVersion=2.0|TpmManufacturer=IFX|" +
                     @"VirtualizationBasedSecurity=EnabledAndRunning|VbsServicesRunning=Credential Guard, Hypervisor enforced Code Integrity|DeviceEncryptionStatus=On|" +
                     @"CurrentUser=CONTOSO\alice|SystemFamily=Desk|SystemVersion=V5|SystemSku=SKU-5|Name=" + Environment.MachineName).Split('|');
                 Assert.Equal(expected, expected.Select(item => item.Split('=')[0]).Select(name => name + "=" + row[name]));
@@ -146,9 +146,9 @@ namespace VelleLix.Tests
         [InlineData("DFStatus': 1", "DFStatus': 33554433", "DFStatus", "Frozen and Locked")]
         [InlineData("DFStatus': 1", "DFStatus': 134217730", "DFStatus", "Thawed and Locked")]
         [InlineData("DFStatus': 1", "DFStatus': 4660", "DFStatus", "Unknown Status 0x1234")]
-        [InlineData("SupportPolicy': 2", "SupportPolicy': 0", "DataExecutionPreventionPolicy", "OptOut")]
-        [InlineData("SupportPolicy': 2", "SupportPolicy': 1", "DataExecutionPreventionPolicy", "OptIn")]
-        [InlineData("SupportPolicy': 2", "SupportPolicy': 3", "DataExecutionPreventionPolicy", "OptOutEnforced")]
+        [InlineData("SupportPolicy': 2", "SupportPolicy': 0", "DataExecutionPreventionPolicy", "AlwaysOff")]
+        [InlineData("SupportPolicy': 2", "SupportPolicy': 1", "DataExecutionPreventionPolicy", "AlwaysOn")]
+        [InlineData("SupportPolicy': 2", "SupportPolicy': 3", "DataExecutionPreventionPolicy", "OptOut")]
         [InlineData("SupportPolicy': 2", "SupportPolicy': 7", "DataExecutionPreventionPolicy", "Unknown")]
         public void TpmDeepFreezeAndDepCodesAreNamed(string from, string to, string column, string name)
         {
@@ -171,12 +171,18 @@ namespace VelleLix.Tests
             Assert.Matches(@"dll\s+HKLM.+UpdateExeVolatile\\Flags contains 3\s+Detailed Reason For Reboot exceeded 2000 characters", (string)row["DetailedReasonForReboot"]);
         }
 
-        [Fact]
-        public void OnArm64EveryProcessorIsArm64()
+        [Theory]
+        [InlineData("ARM64", null)]
+        [InlineData("x86", "ARM64")] // an x86 build, emulated
+        public void OnArm64EveryProcessorIsArm64(string architecture, string nativeArchitecture)
         {
             using (var scan = Machine("Computer"))
             {
-                scan.Environment["PROCESSOR_ARCHITECTURE"] = "ARM64";
+                scan.Environment["PROCESSOR_ARCHITECTURE"] = architecture;
+                if (nativeArchitecture != null)
+                {
+                    scan.Environment["PROCESSOR_ARCHITEW6432"] = nativeArchitecture;
+                }
                 scan.Run();
                 Assert.Equal("64-bit (ARM64)", scan.Rows("select * from Processors").Single()["Architecture"]);
             }

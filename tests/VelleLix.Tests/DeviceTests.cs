@@ -50,7 +50,7 @@ namespace VelleLix.Tests
             'Win32_NetworkAdapterConfiguration': { 'keys': ['Index'], 'instances': [
                 { 'Index': 1, 'MACAddress': '00:11:22:33:44:55', 'IPEnabled': true, 'IPAddress': ['192.168.1.10', 'fe80::1'], 'IPSubnet': ['255.255.255.0', '64'] } ] } },
             'root\\wmi': { 'WmiMonitorId': { 'types': { 'ManufacturerName': 'uint16[]', 'UserFriendlyName': 'uint16[]', 'SerialNumberId': 'uint16[]' }, 'instances': [
-                { 'InstanceName': 'DISPLAY\\DEL4075\\5&1a2b&0&UID4352_0', 'ManufacturerName': [68, 69, 76] } ] } } }";
+                { 'InstanceName': 'DISPLAY\\DEL4075\\5&1a2b&0&UID4352_0', 'ManufacturerName': [68, 69, 76, 0, 0] } ] } } }";
 
         static Scan Machine(string type) => new Scan(type).With("devices.json", Devices).With("registry.reg", Registry).With("wmi.json", Wmi);
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VelleLix.Tests
@@ -86,6 +87,25 @@ namespace VelleLix.Tests
             }
         }
 
+        /// <summary>Starts VelleLix without arguments in its own folder, on a copy of the scan's database beside it.</summary>
+        static void StartBesideTheProgram(Scan scan, Action start)
+        {
+            var program = AppContext.BaseDirectory;
+            File.Copy(scan.Database, Path.Combine(program, "scanner.db"), true);
+            try
+            {
+                start();
+                File.Copy(Path.Combine(program, "scanner.db"), scan.Database, true);
+            }
+            finally
+            {
+                foreach (var file in new[] { "Uptime.ps1", "Locked.dll", "scanner.db", "scanner.db.bak", "output.log" }.Concat(Directory.GetFiles(program, "step.*.txt")))
+                {
+                    File.Delete(Path.Combine(program, file));
+                }
+            }
+        }
+
         [Fact]
         public void WithoutArgumentsItScansTheDatabaseBesideTheProgramAndHoldsItsFilesOpen()
         {
@@ -95,21 +115,27 @@ namespace VelleLix.Tests
                 // The script lists the program's *.dll files that the process holds open.
                 File.WriteAllText(Path.Combine(program, "Uptime.ps1"),
                     "(Get-ChildItem /proc/$PID/fd | ForEach-Object { $_.LinkTarget } | Where-Object { $_ -like '*.dll' -and (Split-Path $_) -eq $PWD.Path } | Sort-Object -Unique).Count");
-                File.Copy(scan.Database, Path.Combine(program, "scanner.db"), true);
-                try
-                {
-                    scan.Start(program);
-                    File.Copy(Path.Combine(program, "scanner.db"), scan.Database, true);
-                }
-                finally
-                {
-                    foreach (var file in new[] { "Uptime.ps1", "scanner.db", "scanner.db.bak", "output.log" }.Concat(Directory.GetFiles(program, "step.*.txt")))
-                    {
-                        File.Delete(Path.Combine(program, file));
-                    }
-                }
+                StartBesideTheProgram(scan, () => scan.Start(program));
 
                 Assert.Equal(Directory.GetFiles(program, "*.dll").Length.ToString(), scan.Lines("select Value from PowerShellValues").Single());
+            }
+        }
+
+        [Fact]
+        public void AProgramFileThatStaysLockedIsLeftAfterItsRetriesAndTheScanRuns()
+        {
+            var program = AppContext.BaseDirectory;
+            using (var scan = new Scan("EnvironmentVariables").With("wmi.json", Memory))
+            {
+                StartBesideTheProgram(scan, () =>
+                {
+                    using (File.Open(Path.Combine(program, "Locked.dll"), FileMode.Create, FileAccess.Write, FileShare.None))
+                    {
+                        Assert.True(Task.Run(() => scan.Start(program)).Wait(TimeSpan.FromMinutes(1)));
+                    }
+                });
+
+                Assert.Equal(2, scan.Rows("select * from EnvironmentVariables").Count);
             }
         }
 

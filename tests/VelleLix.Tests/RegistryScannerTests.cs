@@ -87,5 +87,22 @@ namespace VelleLix.Tests
                     scan.Lines(Entries(17)));
             }
         }
+
+        [Fact]
+        public void AValueFoundBeforeIsLinkedToEachScannerThatMatchesItAndUpdatedByTheNextScan()
+        {
+            using (var scan = new Scan("Registry").With("registry.reg", Vendor))
+            {
+                scan.Execute("update RegistryScanners set IncludePattern = @0", @"SOFTWARE\Vendor\*\Version");
+                scan.Execute("insert into Scanners (ScannerId, Type, Name) values (19, 'Registry', 'Editor'); " +
+                             "insert into RegistryScanners (ScannerId, Hive, IncludePattern, RowLimit) values (19, 'HKEY_LOCAL_MACHINE', @0, 10)", @"SOFTWARE\Vendor\Editor\*");
+
+                scan.Run();
+                scan.With("registry.reg", Vendor.Replace("2.1.0", "2.2.0"));
+                scan.Run();
+
+                Assert.Equal(new[] { @"SOFTWARE\Vendor\Editor|Name|Editor", @"SOFTWARE\Vendor\Editor|Version|2.2.0" }, scan.Lines(Entries(19, "p.PathName, e.Name, e.Value")));
+            }
+        }
     }
 }

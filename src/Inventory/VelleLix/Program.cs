@@ -57,6 +57,10 @@ namespace QuabeNix.GalmeVia
                             // Try again...
                             Thread.Sleep(TimeSpan.FromSeconds(3));
                         }
+                        else
+                        {
+                            break; // Give up on this file.
+                        }
                         continue;
                     }
                 }

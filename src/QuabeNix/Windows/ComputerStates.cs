@@ -12,5 +12,5 @@ namespace QuabeNix.Windows
 
     public enum DeviceEncryptionStatus { Unknown, NotAvailable, Off, On }
 
-    public enum DepPolicy { Unknown, OptIn, OptOut, OptInEnforced, OptOutEnforced }
+    public enum DepPolicy { Unknown, AlwaysOff, AlwaysOn, OptIn, OptOut }
 }

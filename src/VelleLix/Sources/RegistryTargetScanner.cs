@@ -36,10 +36,18 @@ namespace QuabeNix.GalmeVia
 				var entryType = (value == null) ? RegistryValueKind.None : key.GetValueKind(name);
 				if (name.IsEmpty()) name = ("(default)");
 				var now = DateTime.UtcNow;
-				if (!_db.QueryBoolean("select 1 from RegistryEntries where RegistryPathId = @0 and Name = @1", registryId, name))
+				var registryEntryId = _db.QueryId<RegistryScannerId>("select RegistryEntryId from RegistryEntries where RegistryPathId = @0 and Name = @1", registryId, name);
+				if (registryEntryId == null)
 				{
-					var registryEntryId = _db.InsertId<RegistryScannerId>("RegistryEntries",
+					registryEntryId = _db.InsertId<RegistryScannerId>("RegistryEntries",
 						"RegistryPathId, Name, EntryType, Value, Scanned", registryId, name, (Int32)entryType, value, now);
+				}
+				else
+				{
+					_db.Execute("update RegistryEntries set EntryType = @1, Value = @2, Scanned = @3 where RegistryEntryId = @0", registryEntryId, (Int32)entryType, value, now);
+				}
+				if (!_db.QueryBoolean("select 1 from RegistryScannerEntries where ScannerId = @0 and RegistryEntryId = @1", ScannerId, registryEntryId))
+				{
 					_db.Insert("RegistryScannerEntries", "ScannerId, RegistryEntryId", ScannerId, registryEntryId);
 				}
 			}

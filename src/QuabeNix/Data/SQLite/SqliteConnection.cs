@@ -34,7 +34,8 @@ namespace QuabeNix.Data.SQLite
                 var table = new DataTable();
                 for (var i = 0; i < reader.FieldCount; i++)
                 {
-                    table.Columns.Add(reader.GetName(i), typeof(object));
+                    // A repeated name (such as the id column of two joined tables) gets a column name of its own.
+                    table.Columns.Add(table.Columns.Contains(reader.GetName(i)) ? null : reader.GetName(i), typeof(object));
                 }
                 while (reader.Read())
                 {
