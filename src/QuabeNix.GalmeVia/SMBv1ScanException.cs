@@ -8,6 +8,7 @@ namespace QuabeNix.GalmeVia
     public class SMBv1ScanException : Exception
     {
         protected SMBv1ScanException([NotNull] SerializationInfo info, StreamingContext context)
+            : base(info, context)
         {
         }
 

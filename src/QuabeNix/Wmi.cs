@@ -30,8 +30,9 @@ namespace QuabeNix
             return Translate(() =>
             {
                 using (var searcher = new ManagementObjectSearcher(new ManagementScope(scope), new ObjectQuery(wql), options))
+                using (var results = searcher.Get())
                 {
-                    return searcher.Get().Cast<ManagementBaseObject>().Take(maximum).ToList();
+                    return results.Cast<ManagementBaseObject>().Take(maximum).ToList();
                 }
             }, wql);
         }

@@ -274,7 +274,7 @@ namespace QuabeNix.GalmeVia
                                             var resultPowershell = powershell.Invoke();
                                             if (powershell.HadErrors)
                                             {
-                                                WriteLog($"PowerShell Get-BitLockerVolume error: {powershell.Streams.Error}");
+                                                WriteLog($"PowerShell Get-BitLockerVolume error: {powershell.Streams.Error.JoinWith(", ")}");
                                             }
                                             isProtectionEnabled =
                                                 wmiMSVE.Length == 1 &&
@@ -288,7 +288,8 @@ namespace QuabeNix.GalmeVia
                                             WriteLog($"PowerShell EncryptionPercentage results: {percentageEncrypted}");
                                         }
 
-                                        foreach (var queryObj in encryptableVolumeTable.GetInstances())
+                                        using (var instances = encryptableVolumeTable.GetInstances())
+                                        foreach (var queryObj in instances)
                                         {
                                             // check that the current volume is this logical disk
                                             if (deviceId.Equals(queryObj["DriveLetter"].AsString()))

@@ -443,7 +443,8 @@ namespace QuabeNix.GalmeVia
 			{
 				try
 				{
-					var output = new ManagementClass(@"\ROOT\Microsoft\Windows\SMB", "MSFT_SmbServerConfiguration", null).CallMethod("GetConfiguration")?["Output"] as ManagementBaseObject;
+					using var configuration = new ManagementClass(@"\ROOT\Microsoft\Windows\SMB", "MSFT_SmbServerConfiguration", null);
+					var output = configuration.CallMethod("GetConfiguration")?["Output"] as ManagementBaseObject;
 					isEnabled = output is null || output["EnableSMB1Protocol"].AsBool(true);
 				}
 				catch (ManagementException)
@@ -697,7 +698,7 @@ namespace QuabeNix.GalmeVia
 		{
 			var serialNumber = bios["SerialNumber"].AsString();
 			// When the serial number has only ASCII characters, use it
-			if (serialNumber.HasOnlyASCII()) return serialNumber;
+			if (serialNumber.IsNotEmpty() && serialNumber.HasOnlyASCII()) return serialNumber;
 
 			// Try the baseboard serial number
 			var baseBoardSerialNumber = baseBoard?.GetValue("SerialNumber").AsString() ?? String.Empty;

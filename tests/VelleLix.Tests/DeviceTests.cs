@@ -81,7 +81,7 @@ namespace VelleLix.Tests
 
                 Assert.Equal(new[]
                 {
-                    @"ACPI\PNP0C0C\1|Power Button|System devices|System||||",
+                    @"ACPI\PNP0C0C\1|Power Button|System|System||||",
                     @"DISPLAY\DEL4075\5&1A2B&0&UID4352|Generic PnP Monitor|Monitors|Monitor|Microsoft|Microsoft Windows|2006-06-21 00:00:00|10.0.19041.1",
                     @"PCI\VEN_8086&DEV_15B8\3&1&0&FE|Intel I219-V #2|Network adapters|Net|Intel|Microsoft Windows HCP|2019-04-23 00:00:00|12.18.9.10"
                 }, scan.Lines("select * from HardwareDevices order by InstanceId"));

@@ -139,7 +139,7 @@ namespace QuabeNix.GalmeVia
                                 WriteLog(string.Format("Added {0} groups in {1}", hash.Count, adObject.Name));
                             }
                         }
-                        catch (Exception) { }
+                        catch (Exception e) { WriteLog(e); }
                     }
                 }
             }

@@ -108,8 +108,9 @@ namespace QuabeNix.GalmeVia
                     {
                         const string path32cse = @"SOFTWARE\Wow6432Node\Google\Update\ClientState";
                         WriteLog("Getting chrome from " + path32cse + " - LastInstallerSuccessLaunchCmdLine");
+                        // a user's keys are below the user's SID
                         // ReSharper disable once StringLiteralTypo
-                        var uninstallKey = RegistrySettings.OpenSubKey(root, path32cse);
+                        var uninstallKey = RegistrySettings.OpenSubKey(root, root == Win32.HKEY_USERS ? application.Path.SubstringBefore('\\') + "\\" + path32cse : path32cse);
                         try
                         {
                             string value = RegistrySettings.GetValue(uninstallKey, @"{8A69D345-D564-463C-AFF1-A69D9E530F96}", "LastInstallerSuccessLaunchCmdLine", "").AsString().Replace("\"", "");

@@ -57,6 +57,7 @@ namespace QuabeNix.GalmeVia
                                 "Version, IsRunning, LastSeen",
                                 version, true, DateTime.UtcNow);
                         }
+                        processes.ForEach(item => item.Dispose());
                     }
                 }
                 if (System.IO.File.Exists(settingsFile))

@@ -216,7 +216,7 @@ namespace QuabeNix.GalmeVia
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             };
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = startInfo
             };

@@ -8,7 +8,7 @@ namespace QuabeNix
 {
     public static class CollectionExtensions
     {
-        public static bool IsEmpty(this IEnumerable values) => values == null || !values.GetEnumerator().MoveNext();
+        public static bool IsEmpty(this IEnumerable values) => values == null || !values.Cast<object>().Any();
 
         public static bool IsNotEmpty(this IEnumerable values) => !values.IsEmpty();
 

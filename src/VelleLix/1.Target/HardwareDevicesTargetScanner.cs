@@ -117,7 +117,7 @@ namespace QuabeNix.GalmeVia
                                     hardwareDevice.ClassName = Registry.GetValue(String.Concat("HKEY_LOCAL_MACHINE\\SYSTEM\\CurrentControlSet\\Control\\Class\\", classId), string.Empty, string.Empty) as string;
                                 }
 
-                                if (hardwareDevice.ClassKey.IsEmpty() && value.IsNotEmpty()) {
+                                if (hardwareDevice.ClassName.IsEmpty() && value.IsNotEmpty()) {
                                     value = Environment.ExpandEnvironmentVariables(value).AsString();
                                     var separatorIndex = value.LastIndexOf(";", StringComparison.Ordinal);
 
@@ -153,6 +153,7 @@ namespace QuabeNix.GalmeVia
                 }
             } finally {
                 Marshal.FreeHGlobal(buffer);
+                Win32.SetupDiDestroyDeviceInfoList(hardwareManager);
             }
         }
 

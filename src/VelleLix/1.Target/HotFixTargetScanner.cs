@@ -162,9 +162,9 @@ namespace QuabeNix.GalmeVia
                     applications.AddRange(ScanProducts(key, subKeyName));
                 }
             } finally {
-                var name = key == Win32.HKEY_LOCAL_MACHINE ?
+                var name = root == Win32.HKEY_LOCAL_MACHINE ?
                     "HKEY_LOCAL_MACHINE" :
-                    key == Win32.HKEY_USERS ?
+                    root == Win32.HKEY_USERS ?
                         "HKEY_USERS" :
                         "Other";
 

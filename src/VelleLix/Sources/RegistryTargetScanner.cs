@@ -257,7 +257,10 @@ namespace QuabeNix.GalmeVia
 								WriteLog("!!Key Matched : '{0}'".FormatWith(tempKey));
 								using (var subHive = hive.OpenSubKey(key))
 								{
-									Scan(subHive, result, tempKey);
+									if (!Scan(subHive, result, tempKey))
+									{
+										return;
+									}
 								}
 							}
 						}

@@ -35,6 +35,9 @@ namespace QuabeNix
             return handle;
         }
 
+        public static int SetupDiDestroyDeviceInfoList(IntPtr deviceInfoSet) =>
+            Devices.Sets.TryRemove(deviceInfoSet, out _) ? NativeMethods.TRUE : Devices.Fail(ERROR_INVALID_HANDLE);
+
         public static int SetupDiEnumDeviceInfo(IntPtr deviceInfoSet, int memberIndex, ref SP_DEVINFO_DATA deviceInfoData)
         {
             if (!Devices.Sets.TryGetValue(deviceInfoSet, out var members))
