@@ -264,13 +264,13 @@ namespace QuabeNix.GalmeVia
 				return String.Empty;
 			}
 
-			var part = (UInt32)raw.Value;
+			var code = (UInt32)raw.Value;
 			var decoded = new String(new[]
 			{
-				(Char)(part >> 24),
-				(Char)(part >> 16 & 0xff),
-				(Char)(part >> 8 & 0xff),
-				(Char)(part & 0xff),
+				(Char)(code >> 24),
+				(Char)(code >> 16 & 0xff),
+				(Char)(code >> 8 & 0xff),
+				(Char)(code & 0xff),
 			}).Replace("\0", String.Empty).Trim();
 
 			return decoded.IsNotEmpty() && decoded.All(item => item >= 0x20 && item <= 0x7e)
@@ -306,13 +306,13 @@ namespace QuabeNix.GalmeVia
 		private static String DecodeSecurityServices(Object services)
 		{
 			// SecurityServicesRunning arrives via WMI as an array of codes.
-			var array = services as System.Array;
-			if (array == null)
+			var codes = services as Array;
+			if (codes == null)
 			{
 				return String.Empty;
 			}
 
-			return array
+			return codes
 				.Cast<Object>()
 				.Select(item => item.Reflect().AsInt())
 				.Select(code => _securityServices.TryGetValue(code, out var name) ? name : code.ToString(CultureInfo.InvariantCulture))
@@ -423,9 +423,9 @@ namespace QuabeNix.GalmeVia
 				Log.Current.Debug(ex);
 			}
 
-			var isEnabled = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\services\mrxsmb10", "Start", 1).AsInt();
-			WriteLog("mrxsmb10 value {0}".FormatWith(isEnabled));
-			if (isEnabled.HasValue && isEnabled.Value == 0x4) // 4 = SERVICE_DISABLED
+			var startType = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SYSTEM\CurrentControlSet\services\mrxsmb10", "Start", 1).AsInt();
+			WriteLog("mrxsmb10 value {0}".FormatWith(startType));
+			if (startType.HasValue && startType.Value == 0x4) // 4 = SERVICE_DISABLED
 			{
 				return false;
 			}
@@ -605,22 +605,22 @@ namespace QuabeNix.GalmeVia
 				return row;
 			}
 
-			var ubrValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\", "UBR", string.Empty).AsString();
-			if (ubrValue.IsNotEmpty())
+			var registryValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\", "UBR", string.Empty).AsString();
+			if (registryValue.IsNotEmpty())
 			{
-				row["Version"] = "{0}.{1}".FormatWith(version, ubrValue);
+				row["Version"] = "{0}.{1}".FormatWith(version, registryValue);
 			}
 
-			ubrValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\", "ReleaseId", string.Empty).AsString();
-			if (ubrValue.IsNotEmpty())
+			registryValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows NT\CurrentVersion\", "ReleaseId", string.Empty).AsString();
+			if (registryValue.IsNotEmpty())
 			{
-				row["ServicePackMajorVersion"] = ubrValue;
+				row["ServicePackMajorVersion"] = registryValue;
 			}
 
-			ubrValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows NT\CurrentVersion\", "DisplayVersion", string.Empty).AsString();
-			if (ubrValue.IsNotEmpty())
+			registryValue = Registry.GetValue(@"HKEY_LOCAL_MACHINE\Software\Microsoft\Windows NT\CurrentVersion\", "DisplayVersion", string.Empty).AsString();
+			if (registryValue.IsNotEmpty())
 			{
-				row["ServicePackMajorVersion"] = ubrValue;
+				row["ServicePackMajorVersion"] = registryValue;
 			}
 
 			return row;
@@ -766,14 +766,14 @@ namespace QuabeNix.GalmeVia
 			{
 				var totalProcessors = rows.Count();
 				var row = rows.First();
-				var processor = row.GetValue("AssetTag").AsString();
+				var assetTag = row.GetValue("AssetTag").AsString();
 				var description = row["Description"].AsString();
 				// L2 cache is always in kilobytes
 				var l2Cache = row["L2CacheSize"].AsLong() * ByteMeasure.Kilobyte.Size;
 				// L3 cache is also in kilobytes
 				var l3Cache = row.GetValue("L3CacheSize").AsLong() * ByteMeasure.Kilobyte.Size;
 				var manufacturer = row.GetValue("Manufacturer").AsString();
-				var currentClockSpeed = row.GetValue("MaxClockSpeed").AsInt();
+				var maxClockSpeed = row.GetValue("MaxClockSpeed").AsInt();
 				var name = row.GetValue("Name").AsString();
 				var totalCores = row.GetValue("NumberOfCores").AsInt();
 				var totalLogicalProcessors = row.GetValue("NumberOfLogicalProcessors").AsInt();
@@ -789,7 +789,7 @@ namespace QuabeNix.GalmeVia
 						"PhysicalCores, LogicalCores, EnabledCores, Architecture, VMMonitorModeExtensions, VirtualizationFirmwareEnabled, " +
 						"SecondLevelAddressTranslation",
 						// When parsing CSV, quotes will mess things up
-						processor, description, l2Cache, l3Cache, manufacturer, currentClockSpeed, Utility.CleanSpecial(name), totalProcessors,
+						assetTag, description, l2Cache, l3Cache, manufacturer, maxClockSpeed, Utility.CleanSpecial(name), totalProcessors,
 						totalCores, totalLogicalProcessors, numberOfEnabledCore, architecture,
 						vmMonitorModeExtensions.ToString(), virtualizationFirmwareEnabled.ToString(), secondLevelAddressTranslationExtensions.ToString());
 				}
@@ -847,12 +847,12 @@ namespace QuabeNix.GalmeVia
 			return Timed("BIOS release date", () =>
 			{
 				var bios = Wmi.QueryManagementObjects(@"root\cimv2", "select ReleaseDate from Win32_BIOS", 1).FirstOrDefault();
-				var text = bios?["ReleaseDate"].AsString();
-				if (text == null || text.Length < 8)
+				var releaseDate = bios?["ReleaseDate"].AsString();
+				if (releaseDate == null || releaseDate.Length < 8)
 				{
 					return default(DateTime?);
 				}
-				return DateTime.TryParseExact(text.Substring(0, 8), "yyyyMMdd", CultureInfo.InvariantCulture,
+				return DateTime.TryParseExact(releaseDate.Substring(0, 8), "yyyyMMdd", CultureInfo.InvariantCulture,
 					DateTimeStyles.None, out var parsed) ? parsed : default(DateTime?);
 			}, null);
 		}

@@ -24,8 +24,8 @@ namespace QuabeNix.GalmeVia
             {
                 try
                 {
-                    dynamic folders = rootFolder.GetTasks(TASK_ENUM_HIDDEN);
-                    foreach (dynamic task in folders)
+                    dynamic tasks = rootFolder.GetTasks(TASK_ENUM_HIDDEN);
+                    foreach (dynamic task in tasks)
                     {
                         try
                         {
@@ -61,12 +61,12 @@ namespace QuabeNix.GalmeVia
                 }
                 try
                 {
-                    dynamic folder = rootFolder.GetFolders(0);
+                    dynamic subfolders = rootFolder.GetFolders(0);
                     WriteLog("Starting search through subfolders of " + rootFolder.Path);
-                    foreach (dynamic folderItem in folder)
+                    foreach (dynamic subfolder in subfolders)
                     {
-                        WriteLog("Looking in subfolder: " + folderItem.Name);
-                        result.AddRange(GetAllTasks(folderItem));
+                        WriteLog("Looking in subfolder: " + subfolder.Name);
+                        result.AddRange(GetAllTasks(subfolder));
                     }
                 }
                 catch (Exception e)
@@ -102,86 +102,86 @@ namespace QuabeNix.GalmeVia
 
         private List<WindowsTaskSchedule> ParseFileLegacy(string cmdOutput)
         {
-            List<WindowsTaskSchedule> list = new List<WindowsTaskSchedule>();
-            string[] array = cmdOutput.SplitLines(true).ToArray();
-            string text = "";
-            int num = 0;
-            int num2 = 41;
-            int num3 = 64;
-            foreach (string text2 in array)
+            List<WindowsTaskSchedule> result = new List<WindowsTaskSchedule>();
+            string[] lines = cmdOutput.SplitLines(true).ToArray();
+            string folder = "";
+            int linesToSkip = 0;
+            int nextRunTimeColumn = 41;
+            int statusColumn = 64;
+            foreach (string line in lines)
             {
-                WriteLog("**Parsing line '{0}'".FormatWith(text2));
-                if (!text2.IsEmpty())
+                WriteLog("**Parsing line '{0}'".FormatWith(line));
+                if (!line.IsEmpty())
                 {
-                    if (Regex.Match(text2, "^[=\\p{Zs}]*$").Success)
+                    if (Regex.Match(line, "^[=\\p{Zs}]*$").Success)
                     {
-                        string[] array2 = text2.Split(' ');
-                        if (array2.Count() == 3)
+                        string[] underlines = line.Split(' ');
+                        if (underlines.Count() == 3)
                         {
-                            num2 = array2[0].Length + 1;
-                            num3 = num2 + array2[1].Length + 1;
-                            WriteLog("Column definitions: 0,{0},{1}".FormatWith(num2, num3));
+                            nextRunTimeColumn = underlines[0].Length + 1;
+                            statusColumn = nextRunTimeColumn + underlines[1].Length + 1;
+                            WriteLog("Column definitions: 0,{0},{1}".FormatWith(nextRunTimeColumn, statusColumn));
                         }
                     }
-                    if (num > 0)
+                    if (linesToSkip > 0)
                     {
                         WriteLog(" - Skipping ...");
-                        num--;
+                        linesToSkip--;
                         continue;
                     }
                     WindowsTaskSchedule windowsTaskSchedule = null;
                     try
                     {
-                        string[] array3 = text2.Split(' ');
-                        bool success = Regex.Match(text2, "^INFO\\p{L}*\\p{Zs}*:", RegexOptions.IgnoreCase).Success;
-                        if (array3.IsEmpty() || array3[0] == "TaskName" || array3[0].Contains("====") || success || array3.ContainsAll("INFO:", "There", "are", "no", "access"))
+                        string[] words = line.Split(' ');
+                        bool isInfoLine = Regex.Match(line, "^INFO\\p{L}*\\p{Zs}*:", RegexOptions.IgnoreCase).Success;
+                        if (words.IsEmpty() || words[0] == "TaskName" || words[0].Contains("====") || isInfoLine || words.ContainsAll("INFO:", "There", "are", "no", "access"))
                         {
                             WriteLog(" - Skipping ...");
                             continue;
                         }
-                        if (Regex.Match(text2, "^\\p{L}*\\p{Zs}*:\\p{Zs}\\\\").Success)
+                        if (Regex.Match(line, "^\\p{L}*\\p{Zs}*:\\p{Zs}\\\\").Success)
                         {
-                            text = text2.Split(':').Last().Trim();
-                            WriteLog(" - Skipping folder '{0}'".FormatWith(text));
-                            num = 2;
+                            folder = line.Split(':').Last().Trim();
+                            WriteLog(" - Skipping folder '{0}'".FormatWith(folder));
+                            linesToSkip = 2;
                             continue;
                         }
-                        string taskName = text2.Substring(0, num2).Trim();
-                        string dateTime = text2.Substring(num2, num3 - num2).Trim();
-                        var original = dateTime.Clone();
+                        string taskName = line.Substring(0, nextRunTimeColumn).Trim();
+                        string dateTime = line.Substring(nextRunTimeColumn, statusColumn - nextRunTimeColumn).Trim();
+                        var originalDateTime = dateTime.Clone();
                         dateTime = Translate(dateTime);
-                        if (!original.Equals(dateTime))
+                        if (!originalDateTime.Equals(dateTime))
                         {
-                            WriteLog("Translated date from {0} to {1}".FormatWith(original, dateTime));
+                            WriteLog("Translated date from {0} to {1}".FormatWith(originalDateTime, dateTime));
                         }
-                        string text4 = text2.Substring(num3).Trim();
-                        var original2 = text4.Clone();
-                        text4 = Translate(text4);
-                        if (!original2.Equals(text4))
+                        string status = line.Substring(statusColumn).Trim();
+                        var originalStatus = status.Clone();
+                        status = Translate(status);
+                        if (!originalStatus.Equals(status))
                         {
-                            WriteLog("Translated status from {0} to {1}".FormatWith(original2, text4));
+                            WriteLog("Translated status from {0} to {1}".FormatWith(originalStatus, status));
                         }
                         windowsTaskSchedule = new WindowsTaskSchedule
                         {
-                            Folder = text,
+                            Folder = folder,
                             TaskName = taskName,
-                            Status = (dateTime.Trim().EqualsIgnoreCase("Disabled") ? "Disabled" : text4),
+                            Status = (dateTime.Trim().EqualsIgnoreCase("Disabled") ? "Disabled" : status),
                             NextRunTime = dateTime.AsDateTime0()
                         };
                         WriteLog(" - Adding entry : Folder='{0}' TaskName='{1}' Status='{2}' NextRun='{3}'".FormatWith(windowsTaskSchedule.Folder, windowsTaskSchedule.TaskName, windowsTaskSchedule.Status, windowsTaskSchedule.NextRunTime));
                     }
                     catch (Exception ex)
                     {
-                        WriteLog("Error parsing '{0}': {1}".FormatWith(text2, ex.Message));
+                        WriteLog("Error parsing '{0}': {1}".FormatWith(line, ex.Message));
                         Log.Current.Debug(ex);
                     }
                     if (windowsTaskSchedule != null)
                     {
-                        list.Add(windowsTaskSchedule);
+                        result.Add(windowsTaskSchedule);
                     }
                 }
             }
-            return list;
+            return result;
         }
 
         [CanBeNull]
@@ -189,12 +189,12 @@ namespace QuabeNix.GalmeVia
         {
             try
             {
-                Type typeFromProgID = Type.GetTypeFromProgID("Schedule.Service");
-                if (typeFromProgID != null)
+                Type taskServiceType = Type.GetTypeFromProgID("Schedule.Service");
+                if (taskServiceType != null)
                 {
-                    dynamic val = Activator.CreateInstance(typeFromProgID);
-                    val.Connect();
-                    dynamic rootFolder = val.GetFolder("\\");
+                    dynamic taskService = Activator.CreateInstance(taskServiceType);
+                    taskService.Connect();
+                    dynamic rootFolder = taskService.GetFolder("\\");
                     WriteLog("Initial call to GetAllTasks");
 
                     return GetAllTasks(rootFolder);
@@ -234,25 +234,25 @@ namespace QuabeNix.GalmeVia
         {
             try
             {
-                List<WindowsTaskSchedule> list = null;
+                List<WindowsTaskSchedule> tasks = null;
                 Version version = Environment.OSVersion.Version;
                 if (!version.IsOlderThan(new Version(6, 0)))
                 {
                     WriteLog("Using new and improved Task Schedule interface (Vista and higher)");
 
-                    list = RunCommand();
+                    tasks = RunCommand();
                 }
-                if (list == null)
+                if (tasks == null)
                 {
                     WriteLog("Using Legacy schtasks parser");
-                    string text = RunCommandLegacy();
+                    string output = RunCommandLegacy();
                     WriteLog("---Parsing output from WindowsTaskScheduleTargetScanner");
-                    list = ParseFileLegacy(text);
+                    tasks = ParseFileLegacy(output);
                     WriteLog("Done Parsing output from WindowsTaskScheduleTargetScanner---");
                 }
                 using (var sqliteConnection = (DatabaseManager.Current as SqliteDatabaseManager).Connect())
                 {
-                    foreach (WindowsTaskSchedule item in list)
+                    foreach (WindowsTaskSchedule item in tasks)
                     {
                         sqliteConnection.Insert("WindowsTaskSchedules", "Folder,TaskName,NextRunTime,Status", item.Folder.Trim(), item.TaskName.Trim(), item.NextRunTime.AsString().Trim(), item.Status.Trim());
                     }
