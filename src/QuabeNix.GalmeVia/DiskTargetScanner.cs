@@ -84,11 +84,10 @@ namespace QuabeNix.GalmeVia
                 {
                     ClassName = "Win32_EncryptableVolume"
                 };
-                var handleScope =
-                    new ManagementScope(wmiPath);
+                var scope = new ManagementScope(wmiPath);
                 wmiPath.Server = Environment.MachineName;
 
-                return new ManagementClass(handleScope, wmiPath, new ObjectGetOptions());
+                return new ManagementClass(scope, wmiPath, new ObjectGetOptions());
             }
             catch (Exception ex)
             {
@@ -98,9 +97,9 @@ namespace QuabeNix.GalmeVia
             return null;
         }
 
-        private string GetKeyProtectorTypeName(int keyId)
+        private string GetKeyProtectorTypeName(int keyProtectorType)
         {
-            switch(keyId)
+            switch(keyProtectorType)
             {
                 case 1: return "Trusted Platform Module (TPM)";
                 case 2: return "External key";
@@ -188,22 +187,21 @@ namespace QuabeNix.GalmeVia
                     this.WriteLog(string.Format("Unable to retrieve media type: {0}", ex.Message));
                 }
 
-                var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect();
-                using (db)
+                using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
                 {
                     db.Insert(
                         "DiskDrives",
                         "DeviceId, Description, InterfaceType, Manufacturer, MediaType, Model, Size, SerialNumber, FirmwareRevision, SmartStatus, PhysicalDiskType",
-                        @row["DeviceId"].AsString(),
-                        @row["Description"].AsString(),
-                        @row["InterfaceType"].AsString(),
-                        @row["Manufacturer"].AsString(),
-                        @row["MediaType"].AsString(),
-                        @row["Model"].AsString(),
-                        @row["Size"].Reflect().AsLong(),
+                        row["DeviceId"].AsString(),
+                        row["Description"].AsString(),
+                        row["InterfaceType"].AsString(),
+                        row["Manufacturer"].AsString(),
+                        row["MediaType"].AsString(),
+                        row["Model"].AsString(),
+                        row["Size"].Reflect().AsLong(),
                         serialNumber,
-                        @row.GetValue("FirmwareRevision").AsString(),
-                        @row["Status"],
+                        row.GetValue("FirmwareRevision").AsString(),
+                        row["Status"],
                         physicalDiskType);
                 }
             }
@@ -316,7 +314,7 @@ namespace QuabeNix.GalmeVia
                                                     WriteLog("\t{0}".FormatWith(@"GetVersion"));
                                                     var version = Wmi.CallMethod(moVE, "GetVersion");
                                                     int bitLockerVersionEnum =
-                                                        (version?["Version"])?.Reflect().AsInt() ?? 0;
+                                                        version?["Version"]?.Reflect().AsInt() ?? 0;
 
                                                     bitLockerVersionDesc = DecodeVersion(bitLockerVersionEnum);
 
@@ -378,8 +376,7 @@ namespace QuabeNix.GalmeVia
                                     }
                                 }
 
-                                var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect();
-                                using (db)
+                                using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
                                 {
                                     WriteLog("Inserting: {0}".FormatWith(deviceId));
                                     try

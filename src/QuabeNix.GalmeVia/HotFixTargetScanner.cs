@@ -60,12 +60,12 @@ namespace QuabeNix.GalmeVia
                 }
             }
 
-            var uninstalls32 = ScanApplications(true);
+            var uninstalls = ScanApplications(true);
 
             var apps = new Dictionary<string, Application>();
             WriteLog("Add applications from ApplicationScanner");
 
-            foreach (Application app in uninstalls32) {
+            foreach (Application app in uninstalls) {
                 // Prefer to use to the Subkey as it contains KB numbers for Windows Updates
                 Match m = _kbPattern1.Match(app.SubKeyName);
 
@@ -162,13 +162,13 @@ namespace QuabeNix.GalmeVia
                     applications.AddRange(ScanProducts(key, subKeyName));
                 }
             } finally {
-                var name = root == Win32.HKEY_LOCAL_MACHINE ?
+                var hive = root == Win32.HKEY_LOCAL_MACHINE ?
                     "HKEY_LOCAL_MACHINE" :
                     root == Win32.HKEY_USERS ?
                         "HKEY_USERS" :
                         "Other";
 
-                RegistrySettings.CloseKey(key, name, path);
+                RegistrySettings.CloseKey(key, hive, path);
             }
 
             return applications;
@@ -195,10 +195,10 @@ namespace QuabeNix.GalmeVia
             }
 
             // The value may also come over as a hex number
-            long x;
+            long fileTime;
 
-            if (Int64.TryParse(installedOn, System.Globalization.NumberStyles.HexNumber, null, out x)) {
-                return DateTime.FromFileTime(x);
+            if (Int64.TryParse(installedOn, System.Globalization.NumberStyles.HexNumber, null, out fileTime)) {
+                return DateTime.FromFileTime(fileTime);
             }
 
             return null;
@@ -389,7 +389,7 @@ namespace QuabeNix.GalmeVia
             using (SqliteConnection connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect()) {
                 connection.Insert("HotFixes", "Name, Version, Publisher, Program, HelpLink, InstalledOn",
                                   app.DisplayName, app.Version, app.Publisher, app.ParentKeyName, app.HelpLink,
-                                  (DateTime?)app.InstallDateTime ?? app.InstallDate);
+                                  app.InstallDateTime ?? app.InstallDate);
             }
         }
 

@@ -70,9 +70,9 @@ namespace QuabeNix.GalmeVia
                     var user = loggedOnUsers[currentUser];
                     using (var context = PrincipalContextFactory.Create(ContextType.Domain, user.DomainName))
                     {
-                        using (var up = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, user.DomainName + "\\" + user.UserName))
+                        using (var userPrincipal = UserPrincipal.FindByIdentity(context, IdentityType.SamAccountName, user.DomainName + "\\" + user.UserName))
                         {
-                            return new CurrentLoggedOnUser(currentUser, up, Error.Empty);
+                            return new CurrentLoggedOnUser(currentUser, userPrincipal, Error.Empty);
                         }
                     }
                 }
@@ -99,7 +99,6 @@ namespace QuabeNix.GalmeVia
 
             var sessions = GetSessions().ToList();
             var wmiSessions = GetWmiSessions();
-            Process.GetProcesses().ToHashSet(item => item.SessionId);
             WriteLog("\tsessions {0}", sessions.Count);
 
             foreach (var session in sessions)
@@ -217,19 +216,19 @@ namespace QuabeNix.GalmeVia
 
                     if (Win32.LsaGetLogonSessionData(iter, ref pBuf) == Win32.NtStatus.Success)
                     {
-                        var structure = (Win32.SECURITY_LOGON_SESSION_DATA)Marshal.PtrToStructure(pBuf, typeof(Win32.SECURITY_LOGON_SESSION_DATA));
+                        var sessionData = (Win32.SECURITY_LOGON_SESSION_DATA)Marshal.PtrToStructure(pBuf, typeof(Win32.SECURITY_LOGON_SESSION_DATA));
                         Win32.LsaFreeReturnBuffer(pBuf);
-                        WriteLog("\tSession Data - SessionId={2} LoginDomain='{0}' UserName='{1}'".FormatWith(structure.LoginDomain.Buffer, structure.Username.Buffer, structure.Session));
+                        WriteLog("\tSession Data - SessionId={2} LoginDomain='{0}' UserName='{1}'".FormatWith(sessionData.LoginDomain.Buffer, sessionData.Username.Buffer, sessionData.Session));
 
-                        if (wtsSessions.ContainsKey(structure.Session) && wtsSessions[structure.Session].EqualsIgnoreCaseInvariant("{0}\\{1}".FormatWith(structure.LoginDomain.Buffer, structure.Username.Buffer)))
+                        if (wtsSessions.ContainsKey(sessionData.Session) && wtsSessions[sessionData.Session].EqualsIgnoreCaseInvariant("{0}\\{1}".FormatWith(sessionData.LoginDomain.Buffer, sessionData.Username.Buffer)))
                         {
-                            var state = (Win32.WTS_CONNECTSTATE_CLASS)(GetSessionData(structure.Session, Win32.WTS_INFO_CLASS.WTSConnectState, item => Marshal.ReadInt32(item)) ?? Win32.WTS_CONNECTSTATE_CLASS.WTSDown);
+                            var state = (Win32.WTS_CONNECTSTATE_CLASS)(GetSessionData(sessionData.Session, Win32.WTS_INFO_CLASS.WTSConnectState, item => Marshal.ReadInt32(item)) ?? Win32.WTS_CONNECTSTATE_CLASS.WTSDown);
 
-                            WriteLog("\tSession Data - WTSConnectState={0}, PSid={1}".FormatWith(state, structure.PSiD));
+                            WriteLog("\tSession Data - WTSConnectState={0}, PSid={1}".FormatWith(state, sessionData.PSiD));
 
-                            if (structure.PSiD != IntPtr.Zero && state.IsOneOf(Win32.WTS_CONNECTSTATE_CLASS.WTSActive, Win32.WTS_CONNECTSTATE_CLASS.WTSDisconnected))
+                            if (sessionData.PSiD != IntPtr.Zero && state.IsOneOf(Win32.WTS_CONNECTSTATE_CLASS.WTSActive, Win32.WTS_CONNECTSTATE_CLASS.WTSDisconnected))
                             {
-                                sessions.Add(new Session(structure, state == Win32.WTS_CONNECTSTATE_CLASS.WTSDisconnected));
+                                sessions.Add(new Session(sessionData, state == Win32.WTS_CONNECTSTATE_CLASS.WTSDisconnected));
                             }
                         }
                     }
@@ -246,7 +245,7 @@ namespace QuabeNix.GalmeVia
         private Dictionary<uint, string> GetWTSSessions()
         {
             WriteLog("GetWTSSessions");
-            var cache = new Dictionary<uint, string>();
+            var sessions = new Dictionary<uint, string>();
 
             var dataSize = Marshal.SizeOf(typeof(Win32.WTS_SESSION_INFO));
 
@@ -257,26 +256,26 @@ namespace QuabeNix.GalmeVia
 
                 for (ulong index = 0; index < sessionCount; index++)
                 {
-                    var se = (Win32.WTS_SESSION_INFO)Marshal.PtrToStructure(iter, typeof(Win32.WTS_SESSION_INFO));
+                    var sessionInfo = (Win32.WTS_SESSION_INFO)Marshal.PtrToStructure(iter, typeof(Win32.WTS_SESSION_INFO));
                     iter += dataSize;
 
-                    var name = GetSessionData(se.SessionId, Win32.WTS_INFO_CLASS.WTSUserName, item => Marshal.PtrToStringUni(item)) as string;
-                    var domain = GetSessionData(se.SessionId, Win32.WTS_INFO_CLASS.WTSDomainName, item => Marshal.PtrToStringUni(item)) as string;
+                    var name = GetSessionData(sessionInfo.SessionId, Win32.WTS_INFO_CLASS.WTSUserName, item => Marshal.PtrToStringUni(item)) as string;
+                    var domain = GetSessionData(sessionInfo.SessionId, Win32.WTS_INFO_CLASS.WTSDomainName, item => Marshal.PtrToStringUni(item)) as string;
 
-                    WriteLog("\tSession Data sessionId={2} domainName='{0}' username='{1}'".FormatWith(domain, name, se.SessionId));
+                    WriteLog("\tSession Data sessionId={2} domainName='{0}' username='{1}'".FormatWith(domain, name, sessionInfo.SessionId));
 
                     if (name.IsEmpty() && domain.IsEmpty())
                     {
                         continue;
                     }
 
-                    cache[se.SessionId] = domain.IsEmpty() ? name : "{0}\\{1}".FormatWith(domain, name);
+                    sessions[sessionInfo.SessionId] = domain.IsEmpty() ? name : "{0}\\{1}".FormatWith(domain, name);
                 }
 
                 Win32.WTSFreeMemory(pSessionInfo);
             }
 
-            return cache;
+            return sessions;
         }
 
         private sealed class Session
@@ -308,11 +307,11 @@ namespace QuabeNix.GalmeVia
 
         private void ScanCurrentUser()
         {
-            var curr = GetCurrentUser();
+            var currentUser = GetCurrentUser();
 
             using (var db = DatabaseManager.Current.Connect())
             {
-                db.Insert("CurrentUser", "CurrentUser, ADFirstName, ADLastName, ADDisplayName, ADDisplayNameError", curr.UserName, curr.FirstName, curr.LastName, curr.DisplayName, curr.DisplayNameError);
+                db.Insert("CurrentUser", "CurrentUser, ADFirstName, ADLastName, ADDisplayName, ADDisplayNameError", currentUser.UserName, currentUser.FirstName, currentUser.LastName, currentUser.DisplayName, currentUser.DisplayNameError);
             }
         }
 
