@@ -14,7 +14,7 @@ namespace QuabeNix.GalmeVia
         /// <returns>Did a checked executable exist?</returns>
         private bool GetExecutableVersions(string fullPath, ref Version executableVersion, ref Version newExecutableVersion)
         {
-            bool isFirstCheckedExecutableExists = false;
+            bool executableExists = false;
             if (fullPath.IsNotEmpty())
             {
                 if (File.Exists(fullPath))
@@ -22,7 +22,7 @@ namespace QuabeNix.GalmeVia
                     WriteLog("Found chrome.exe: " + fullPath);
                     executableVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(fullPath).ProductVersion.AsVersion();
                     WriteLog("Chrome version from file: " + executableVersion.AsString());
-                    isFirstCheckedExecutableExists = true;
+                    executableExists = true;
                 }
 
                 // required for chrome 91+ upgrade support
@@ -32,11 +32,11 @@ namespace QuabeNix.GalmeVia
                     WriteLog("Found new_chrome.exe: " + fullPath);
                     newExecutableVersion = System.Diagnostics.FileVersionInfo.GetVersionInfo(fullPath).ProductVersion.AsVersion();
                     WriteLog("Chrome version from file: " + newExecutableVersion.AsString());
-                    isFirstCheckedExecutableExists = true;
+                    executableExists = true;
                 }
             }
 
-            return isFirstCheckedExecutableExists;
+            return executableExists;
         }
 
         public override void Scan()
@@ -80,12 +80,12 @@ namespace QuabeNix.GalmeVia
         }
 
         /// Replaces the Google Chrome version with the newer version of the installed executable.
-        private void UpdateChomeVersion(Application application)
+        private void UpdateChromeVersion(Application application)
         {
             if (Regex.IsMatch(application.DisplayName, "Google.+Chrome", RegexOptions.IgnoreCase)
                  && Regex.IsMatch(application.Publisher, "Google", RegexOptions.IgnoreCase))
             {
-                Version oldVersion = application.Version.AsVersion(), version32 = new Version(), version64 = new Version();
+                Version oldVersion = application.Version.AsVersion(), executableVersion = new Version(), newExecutableVersion = new Version();
                 try
                 {
                     UIntPtr root = application.Hive == "HKEY_LOCAL_MACHINE" ? Win32.HKEY_LOCAL_MACHINE : Win32.HKEY_USERS;
@@ -96,8 +96,8 @@ namespace QuabeNix.GalmeVia
                     var appPathsKey = RegistrySettings.OpenSubKey(root, path);
                     try
                     {
-                        var registryPath = RegistrySettings.GetValue(appPathsKey, Path.Combine("App Paths", _chrome_executable), null, "") as string;
-                        isChromeFound = GetExecutableVersions(registryPath, ref version32, ref version64);
+                        var executablePath = RegistrySettings.GetValue(appPathsKey, Path.Combine("App Paths", _chrome_executable), null, "") as string;
+                        isChromeFound = GetExecutableVersions(executablePath, ref executableVersion, ref newExecutableVersion);
                     }
                     finally
                     {
@@ -110,20 +110,20 @@ namespace QuabeNix.GalmeVia
                         WriteLog("Getting chrome from " + path32cse + " - LastInstallerSuccessLaunchCmdLine");
                         // a user's keys are below the user's SID
                         // ReSharper disable once StringLiteralTypo
-                        var uninstallKey = RegistrySettings.OpenSubKey(root, root == Win32.HKEY_USERS ? application.Path.SubstringBefore('\\') + "\\" + path32cse : path32cse);
+                        var clientStateKey = RegistrySettings.OpenSubKey(root, root == Win32.HKEY_USERS ? application.Path.SubstringBefore('\\') + "\\" + path32cse : path32cse);
                         try
                         {
-                            string value = RegistrySettings.GetValue(uninstallKey, @"{8A69D345-D564-463C-AFF1-A69D9E530F96}", "LastInstallerSuccessLaunchCmdLine", "").AsString().Replace("\"", "");
-                            GetExecutableVersions(value, ref version32, ref version64);
+                            string value = RegistrySettings.GetValue(clientStateKey, @"{8A69D345-D564-463C-AFF1-A69D9E530F96}", "LastInstallerSuccessLaunchCmdLine", "").AsString().Replace("\"", "");
+                            GetExecutableVersions(value, ref executableVersion, ref newExecutableVersion);
                         }
                         finally
                         {
-                            RegistrySettings.CloseKey(uninstallKey, application.Hive, path32cse);
+                            RegistrySettings.CloseKey(clientStateKey, application.Hive, path32cse);
                         }
                     }
 
-                    var newVersion = oldVersion.IsOlderThan(version32) ? version32 : oldVersion;
-                    newVersion = newVersion.IsOlderThan(version64) ? version64 : newVersion;
+                    var newVersion = oldVersion.IsOlderThan(executableVersion) ? executableVersion : oldVersion;
+                    newVersion = newVersion.IsOlderThan(newExecutableVersion) ? newExecutableVersion : newVersion;
                     application.Version = newVersion.AsString();
                 }
                 catch(System.ComponentModel.Win32Exception ex)
@@ -136,7 +136,7 @@ namespace QuabeNix.GalmeVia
 
         private void WriteValue(Application application)
         {
-            UpdateChomeVersion(application);
+            UpdateChromeVersion(application);
             WriteValue(application.SubKeyName, application.Hive, application.Path, application.DisplayName, application.Version, application.Publisher,
                 application.InstallDate, application.InstallDateTime, application.Uninstall);
         }

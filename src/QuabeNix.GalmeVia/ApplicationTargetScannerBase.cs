@@ -86,11 +86,11 @@ namespace QuabeNix.GalmeVia
             // This value does not indicate the install time, but the time the registry key was last modified.
             long modifiedTimeStamp = 0;
 
-            string FindUninstallString(string keyName)
+            string FindUninstallString(string valueName)
             {
                 try
                 {
-                    string value = AsString(RegistrySettings.GetValue(key, subKeyName, keyName, ""));
+                    string value = AsString(RegistrySettings.GetValue(key, subKeyName, valueName, ""));
                     // http://stackoverflow.com/questions/4228998/msiexec-quiet-uninstall-for-software-that-has-the-msiexec-x-in-uninstallstring
                     // http://msdn.microsoft.com/en-us/library/aa372024(v=vs.85).aspx#uninstalling
                     value = Regex.Replace(value, @"MsiExec\.exe /I", @"MsiExec.exe /X", RegexOptions.IgnoreCase);
@@ -235,7 +235,7 @@ namespace QuabeNix.GalmeVia
             catch (Win32Exception ex)
             {
                 // ERROR_FILE_NOT_FOUND or ERROR_KEY_DELETED
-                if (ex.NativeErrorCode == 2 || ex.NativeErrorCode == 1018)
+                if (ex.NativeErrorCode == NativeMethods.ERROR_FILE_NOT_FOUND || ex.NativeErrorCode == 1018)
                 { return results; }
 
                 throw;
@@ -258,19 +258,19 @@ namespace QuabeNix.GalmeVia
 
         protected static DateTime? ToDate(string value)
         {
-            DateTime? results = null;
+            DateTime? result = null;
 
             var installDateRegEx = new Regex("(\\d\\d\\d\\d)(\\d\\d)(\\d\\d)");
             Match m = installDateRegEx.Match(value);
 
             if (m.Success)
             {
-                int d1 = m.Groups[1].Value.AsInt(), d2 = m.Groups[2].Value.AsInt(), d3 = m.Groups[3].Value.AsInt();
-                try { results = new DateTime(d1, d2, d3); }
-                catch (Exception) { results = null; }
+                int year = m.Groups[1].Value.AsInt(), month = m.Groups[2].Value.AsInt(), day = m.Groups[3].Value.AsInt();
+                try { result = new DateTime(year, month, day); }
+                catch (Exception) { result = null; }
             }
 
-            return results;
+            return result;
         }
 
         #endregion

@@ -9,7 +9,7 @@ namespace QuabeNix.GalmeVia
     internal class HardwareScannerException : Exception
     {
         protected HardwareScannerException(String message, Int32 errorCode)
-            : base(message + Formatting.FormatWith(" error {0} {1}", errorCode, new Win32Exception(errorCode).Message), new Win32Exception(errorCode))
+            : base(message + " error {0} {1}".FormatWith(errorCode, new Win32Exception(errorCode).Message), new Win32Exception(errorCode))
         {
             Data["Error Code"] = errorCode;
         }

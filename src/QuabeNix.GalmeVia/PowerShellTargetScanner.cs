@@ -74,7 +74,7 @@ namespace QuabeNix.GalmeVia
                     }}
                 ", fileName, parameters, rowLimit);
                 WriteLog($"PowerShell scanner {Name} script: {script}");
-                ExecuteAndSaveResults(script.ToString(), db);
+                ExecuteAndSaveResults(script, db);
             }
         }
 

@@ -6,7 +6,6 @@ using System.Threading;
 using QuabeNix.ActiveDirectory;
 using QuabeNix.Data;
 using QuabeNix.Data.SQLite;
-using Microsoft.CSharp.RuntimeBinder;
 using QuabeNix.Management;
 
 namespace QuabeNix.GalmeVia
@@ -131,11 +130,10 @@ namespace QuabeNix.GalmeVia
                     lastScanner?.WriteLog($"FileSize {sqliteFileName}: {FileSystem.SafeGetFileSizeFormatted(sqliteFileName)}");
 
                     var backupName = $"{sqliteFileName}.bak";
-                    CancellationToken cancel = default;
-                    db.Backup(backupName, cancel);
+                    db.Backup(backupName, CancellationToken.None);
                     if (!FileSystem.SafeFileExists(backupName))
                     {
-                        program.WriteEventLog(Formatting.FormatWith("Database backup not created : {0}", backupName));
+                        program.WriteEventLog("Database backup not created : {0}".FormatWith(backupName));
                     }
 
                     lastScanner?.WriteLog($"FileSize {backupName}: {FileSystem.SafeGetFileSizeFormatted(backupName)}");

@@ -29,18 +29,18 @@ namespace QuabeNix.GalmeVia
 			{
 				var hive = m.Groups[1].Value;
 				var pathName = m.Groups[2].Value;
-				var registryId = _db.QueryId<RegistryScannerId>("select RegistryPathId from RegistryPaths where Hive = @0 and PathName = @1", hive, pathName) ??
+				var registryPathId = _db.QueryId<RegistryScannerId>("select RegistryPathId from RegistryPaths where Hive = @0 and PathName = @1", hive, pathName) ??
 								 _db.InsertId<RegistryScannerId>("RegistryPaths", "Hive, PathName", hive, pathName);
 				var value = ToObject(key.GetValue(name));
 				if (value is Byte[]) value = BitConverter.ToString((Byte[])value).Replace("-", " ");
 				var entryType = (value == null) ? RegistryValueKind.None : key.GetValueKind(name);
-				if (name.IsEmpty()) name = ("(default)");
+				if (name.IsEmpty()) name = "(default)";
 				var now = DateTime.UtcNow;
-				var registryEntryId = _db.QueryId<RegistryScannerId>("select RegistryEntryId from RegistryEntries where RegistryPathId = @0 and Name = @1", registryId, name);
+				var registryEntryId = _db.QueryId<RegistryScannerId>("select RegistryEntryId from RegistryEntries where RegistryPathId = @0 and Name = @1", registryPathId, name);
 				if (registryEntryId == null)
 				{
 					registryEntryId = _db.InsertId<RegistryScannerId>("RegistryEntries",
-						"RegistryPathId, Name, EntryType, Value, Scanned", registryId, name, (Int32)entryType, value, now);
+						"RegistryPathId, Name, EntryType, Value, Scanned", registryPathId, name, (Int32)entryType, value, now);
 				}
 				else
 				{
@@ -76,9 +76,7 @@ namespace QuabeNix.GalmeVia
 			}
 			if (nativeHive != null)
 			{
-				var hiveKey = RegistryKey.OpenBaseKey(nativeHive.Value, RegistryView.Registry64);
-
-				return hiveKey;
+				return RegistryKey.OpenBaseKey(nativeHive.Value, RegistryView.Registry64);
 			}
 			return null;
 		}
@@ -238,9 +236,9 @@ namespace QuabeNix.GalmeVia
 			if (hive != null)
 			{
 				var matchPatterns = includePatterns.Select(item => new FileScannerRegexHelper(item, 0)).ToList();
-					string[] values = hive.GetSubKeyNames();
+					string[] subKeyNames = hive.GetSubKeyNames();
 
-					foreach (string key in values)
+					foreach (string key in subKeyNames)
 					{
 						string tempKey = key.EndsWith("\\", StringComparison.InvariantCultureIgnoreCase) ? key : key + "\\";
 

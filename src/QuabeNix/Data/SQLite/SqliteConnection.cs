@@ -81,9 +81,9 @@ namespace QuabeNix.Data.SQLite
             var names = columnNames.Names;
             if (names.Length != values.Length)
             {
-                throw new ArgumentException(Formatting.FormatWith("{0} columns but {1} values for {2}", names.Length, values.Length, tableName));
+                throw new ArgumentException("{0} columns but {1} values for {2}".FormatWith(names.Length, values.Length, tableName));
             }
-            Execute(Formatting.FormatWith("insert into \"{0}\" ({1}) values ({2})", tableName,
+            Execute("insert into \"{0}\" ({1}) values ({2})".FormatWith(tableName,
                 names.Select(item => "\"" + item + "\"").JoinWith(", "),
                 names.Select((item, i) => "@" + i).JoinWith(", ")), values);
         }

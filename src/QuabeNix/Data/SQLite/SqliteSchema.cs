@@ -20,7 +20,7 @@ namespace QuabeNix.Data.SQLite
             {
                 columns = new[] { Quote(idColumnName) + " integer primary key" }.Concat(columns);
             }
-            _connection.Execute(Formatting.FormatWith("create table if not exists {0} ({1})", Quote(tableName), columns.JoinWith(", ")));
+            _connection.Execute("create table if not exists {0} ({1})".FormatWith(Quote(tableName), columns.JoinWith(", ")));
             return TableExists(tableName);
         }
 
@@ -37,7 +37,7 @@ namespace QuabeNix.Data.SQLite
         void CreateIndex(string prefix, string kind, string tableName, string[] columnNames)
         {
             var name = Quote(prefix + "_" + tableName + "_" + columnNames.JoinWith("_"));
-            _connection.Execute(Formatting.FormatWith("create {0} if not exists {1} on {2} ({3})", kind, name, Quote(tableName), columnNames.Select(Quote).JoinWith(", ")));
+            _connection.Execute("create {0} if not exists {1} on {2} ({3})".FormatWith(kind, name, Quote(tableName), columnNames.Select(Quote).JoinWith(", ")));
         }
 
         static string Quote(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
