@@ -49,13 +49,13 @@ namespace QuabeNix.GalmeVia
             Schema();
             using (SqliteConnection db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
             {
-                ADObject contents;
+                ADObject computerObject;
                 try
                 {
                     WriteLog("Start ActiveDirectoryTargetScannerTools.GetDirectoryEntry");
-                    contents = ActiveDirectoryTargetScannerTools.GetDirectoryEntry(AdditionalProperties);
+                    computerObject = ActiveDirectoryTargetScannerTools.GetDirectoryEntry(AdditionalProperties);
                     WriteLog("Finish ActiveDirectoryTargetScannerTools.GetDirectoryEntry");
-                    if (contents == null)
+                    if (computerObject == null)
                     {
                         db.Insert("ActiveDirectoryWMIStatus", "Success", false);
                         WriteLog("ActiveDirectoryWMIStatus Failed - returning");
@@ -68,8 +68,8 @@ namespace QuabeNix.GalmeVia
                     WriteLog(error);
                     return;
                 }
-                Dictionary<string, object> hash = contents.GetPropertyValues();
-                if (hash.Count > 0)
+                Dictionary<string, object> propertyValues = computerObject.GetPropertyValues();
+                if (propertyValues.Count > 0)
                 {
                     db.Insert("ActiveDirectoryWMIStatus", "Success", true);
                 }
@@ -78,7 +78,7 @@ namespace QuabeNix.GalmeVia
                     db.Insert("ActiveDirectoryWMIStatus", "Success", false);
                     WriteLog("ActiveDirectoryWMIStatus Failed");
                 }
-                foreach (KeyValuePair<string, object> pair in hash)
+                foreach (KeyValuePair<string, object> pair in propertyValues)
                 {
                     WriteLog(string.Format("{0} {1}", pair.Key, pair.Value));
                     db.Insert("ActiveDirectory", "Name, Value", pair.Key, pair.Value);
@@ -86,7 +86,7 @@ namespace QuabeNix.GalmeVia
                 string execPath = Environment.ExpandEnvironmentVariables(@"%systemroot%\System32\nltest.exe");
                 if (Environment.OSVersion.Version > new Version(5, 3) && System.IO.File.Exists(execPath))
                 {
-                    var nltest = new Executable(execPath, "/dsgetdc:" + ADPath.GetDomainName(contents.DistinguishedName));
+                    var nltest = new Executable(execPath, "/dsgetdc:" + ADPath.GetDomainName(computerObject.DistinguishedName));
                     nltest.Run();
                     if (nltest.ExitCode != 0) { WriteLog("Error retrieving ADLogonServer:\r\n" + nltest.ErrorData); }
                     db.Insert("ActiveDirectory", "Name, Value", "LogonServer", nltest.OutputData.SplitLines().FirstOrDefault().SubstringAfter(@"DC: \\"));
@@ -95,7 +95,7 @@ namespace QuabeNix.GalmeVia
                 {
                     db.Insert("ActiveDirectory", "Name, Value", "LogonServer", string.Empty);
                 }
-                UpdateADComputerGroups(contents);
+                UpdateADComputerGroups(computerObject);
             }
         }
 

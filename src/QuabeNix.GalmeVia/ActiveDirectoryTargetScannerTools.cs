@@ -50,9 +50,9 @@ namespace QuabeNix.GalmeVia
 
 				try
 				{
-					var viaWmiDnIfAllowed = MakeADObjectFromWmiIfAllowed(ldapConfig, targetName);
-					if (viaWmiDnIfAllowed != null)
-						return viaWmiDnIfAllowed;
+					var wmiObject = MakeADObjectFromWmiIfAllowed(ldapConfig, targetName);
+					if (wmiObject != null)
+						return wmiObject;
 				}
 				catch (Exception) { }
 
@@ -208,8 +208,7 @@ namespace QuabeNix.GalmeVia
 		{
 			string domainFromDn = ADPath.GetDomainName(distinguishedName);
 			LDAPService service = new LDAPService(domainFromDn);
-			var result = service.GetDirectoryEntry(distinguishedName);
-			return result;
+			return service.GetDirectoryEntry(distinguishedName);
 		}
 	}
 }

@@ -11,8 +11,8 @@ namespace QuabeNix.GalmeVia {
     [TargetScanner("Displays", "Displays")]
     internal sealed class DisplayTargetScanner : TargetScanner {
         private static string CleanDisplayName(string name) {
-            var m3 = Regex.Match(name, "@.+%.+;(.+)");
-            return !m3.Success ? name : m3.Groups[1].Value;
+            var match = Regex.Match(name, "@.+%.+;(.+)");
+            return !match.Success ? name : match.Groups[1].Value;
         }
 
         #region Nested type: DisplayDevice
@@ -90,21 +90,18 @@ namespace QuabeNix.GalmeVia {
                 }
             }
 
-            var b1 = edid[16];
-            var b2 = edid[17];
-            display.BuildDate = new DateTime(1990 + b2, 1, 1).AddDays(7 * b1);
+            var week = edid[16];
+            var yearsSince1990 = edid[17];
+            display.BuildDate = new DateTime(1990 + yearsSince1990, 1, 1).AddDays(7 * week);
 
             display.EdidVersion = "{0}.{1}".FormatWith(edid[18], edid[19]);
 
-            byte b;
-            byte b3;
-
             const string alphabet = "ABCDEFGHIJKLMNOPQRSTUVWXYZ";
-            b = edid[8];
-            b3 = edid[9];
-            var c1 = (b & 0x7C) >> 2;
-            var c2 = ((b & 3) << 3) + ((b3 & 0xE0) >> 5);
-            var c3 = b3 & 0x1F;
+            var manufacturerIdHigh = edid[8];
+            var manufacturerIdLow = edid[9];
+            var c1 = (manufacturerIdHigh & 0x7C) >> 2;
+            var c2 = ((manufacturerIdHigh & 3) << 3) + ((manufacturerIdLow & 0xE0) >> 5);
+            var c3 = manufacturerIdLow & 0x1F;
             if (c1.IsInRange(1, alphabet.Length) && c2.IsInRange(1, alphabet.Length) && c3.IsInRange(1, alphabet.Length)) {
                 display.ManufacturerId = "{0}{1}{2}".FormatWith(alphabet[c1 - 1], alphabet[c2 - 1], alphabet[c3 - 1]);
             }
@@ -132,27 +129,27 @@ namespace QuabeNix.GalmeVia {
             var connection = (SqliteConnection)DatabaseManager.Current.Connect();
             using (connection) {
                 var displays = connection.Query("select * from HardwareDevices").Where(item => item["ClassKey"].AsString().ContainsIgnoreCase("Monitor"));
-                foreach (var dr in displays) {
-                    var dn = dr["InstanceId"].AsString();
+                foreach (var device in displays) {
+                    var instanceId = device["InstanceId"].AsString();
                     DataRow wmiMonitor = null;
 
                     if (wmiMonitorId != null) {
-                        WriteLog(dn + " searching...");
+                        WriteLog(instanceId + " searching...");
                         foreach (var monitor in wmiMonitorId) {
                             var name = monitor["InstanceName"].AsString();
                             var index = name.LastIndexOf("_", StringComparison.Ordinal);
                             name = name.Substring(0, index);
                             WriteLog(name);
-                            if (name.Equals(dn, StringComparison.OrdinalIgnoreCase)) {
+                            if (name.Equals(instanceId, StringComparison.OrdinalIgnoreCase)) {
                                 wmiMonitor = monitor;
                             }
                         }
                     }
 
-                    var defaultDescription = dr["Name"].AsString();
-                    var display = new DisplayDevice {InstanceId = dn};
+                    var defaultDescription = device["Name"].AsString();
+                    var display = new DisplayDevice {InstanceId = instanceId};
 
-                    using (var instanceKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Enum\" + dn)) {
+                    using (var instanceKey = Registry.LocalMachine.OpenSubKey(@"System\CurrentControlSet\Enum\" + instanceId)) {
                         if (instanceKey == null) {
                             display.Description = defaultDescription;
                         }
@@ -173,8 +170,8 @@ namespace QuabeNix.GalmeVia {
                             if (wmiMonitor["ManufacturerName"] is ushort[] manufacturer) {
                                 display.Manufacturer = string.Concat(manufacturer.Select(Convert.ToChar)).TrimEnd('\0');
                             }
-                            if (wmiMonitor["UserFriendlyName"] is ushort[] description) {
-                                display.Model = string.Concat(description.Select(Convert.ToChar)).TrimEnd('\0');
+                            if (wmiMonitor["UserFriendlyName"] is ushort[] userFriendlyName) {
+                                display.Model = string.Concat(userFriendlyName.Select(Convert.ToChar)).TrimEnd('\0');
                             }
                             if (wmiMonitor["SerialNumberId"] is ushort[] serialNumber) {
                                 display.SerialNumber = string.Concat(serialNumber.Select(Convert.ToChar)).TrimEnd('\0');

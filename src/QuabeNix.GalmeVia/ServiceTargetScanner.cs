@@ -54,8 +54,8 @@ namespace QuabeNix.GalmeVia
             }
 
             exception = Win32.NewWin32Exception(Marshal.GetLastWin32Error(), "QueryServiceConfig");
-            exception.Data[(object)"Service"] = (object)serviceName;
-            return new Win32.QUERY_SERVICE_CONFIG?();
+            exception.Data["Service"] = serviceName;
+            return null;
         }
 
         public override void Scan()
@@ -68,7 +68,7 @@ namespace QuabeNix.GalmeVia
         {
             uint bytesNeeded = 0;
             var descriptions = GetDescriptions();
-            var scManager = Win32.OpenSCManager((string)null, (string)null, 131092);
+            var scManager = Win32.OpenSCManager(null, null, GENERIC_READ);
             if (scManager == IntPtr.Zero)
             {
                 throw Win32.NewWin32Exception(Marshal.GetLastWin32Error(), "OpenSCManager");
@@ -83,11 +83,11 @@ namespace QuabeNix.GalmeVia
                         Win32.SERVICE_ACCESS.SERVICE_QUERY_CONFIG);
                     if (service == IntPtr.Zero)
                     {
-                        var num = Marshal.GetLastWin32Error();
-                        if (num != 1060 && num != 5)
+                        var error = Marshal.GetLastWin32Error();
+                        if (error != 1060 && error != 5)
                         {
-                            var exception = Win32.NewWin32Exception(num, "OpenService");
-                            exception.Data[(object)"Service"] = (object)serviceController.ServiceName;
+                            var exception = Win32.NewWin32Exception(error, "OpenService");
+                            exception.Data["Service"] = serviceController.ServiceName;
                             throw exception;
                         }
                     }
@@ -95,56 +95,56 @@ namespace QuabeNix.GalmeVia
                     {
                         try
                         {
-                            var intPtr = Marshal.AllocHGlobal(4095);
+                            var configBuffer = Marshal.AllocHGlobal(4095);
                             try
                             {
-                                var qconfig = GetServiceConfig(serviceController.ServiceName, service, ref intPtr, 4095U, out var exception);
-                                var stringUpper = (qconfig?.lpServiceStartName).AsString();
-                                if (stringUpper.StartsWith(".\\", StringComparison.Ordinal))
+                                var config = GetServiceConfig(serviceController.ServiceName, service, ref configBuffer, 4095U, out var exception);
+                                var account = (config?.lpServiceStartName).AsString();
+                                if (account.StartsWith(".\\", StringComparison.Ordinal))
                                 {
-                                    stringUpper = stringUpper.Replace(".\\", Environment.MachineName + "\\");
+                                    account = account.Replace(".\\", Environment.MachineName + "\\");
                                 }
-                                var empty = string.Empty;
-                                switch (qconfig?.dwStartType)
+                                var startMode = string.Empty;
+                                switch (config?.dwStartType)
                                 {
                                     case 0:
-                                        empty = "Boot";
+                                        startMode = "Boot";
                                         break;
                                     case 1:
-                                        empty = "System";
+                                        startMode = "System";
                                         break;
                                     case 2:
-                                        empty = "Auto";
-                                        var num2 = Marshal.AllocHGlobal(4095);
+                                        startMode = "Auto";
+                                        var delayedAutoStartBuffer = Marshal.AllocHGlobal(4095);
                                         try
                                         {
-                                            if (Win32.QueryServiceConfig2(service, 3U, num2, 4095U, ref bytesNeeded) && ((Win32._SERVICE_DELAYED_AUTO_START_INFO)Marshal.PtrToStructure(num2, typeof(Win32._SERVICE_DELAYED_AUTO_START_INFO))).fDelayedAutostart)
+                                            if (Win32.QueryServiceConfig2(service, 3U, delayedAutoStartBuffer, 4095U, ref bytesNeeded) && ((Win32._SERVICE_DELAYED_AUTO_START_INFO)Marshal.PtrToStructure(delayedAutoStartBuffer, typeof(Win32._SERVICE_DELAYED_AUTO_START_INFO))).fDelayedAutostart)
                                             {
-                                                empty += " (Delayed Start)";
+                                                startMode += " (Delayed Start)";
                                             }
                                         }
                                         finally
                                         {
-                                            Marshal.FreeHGlobal(num2);
+                                            Marshal.FreeHGlobal(delayedAutoStartBuffer);
                                         }
                                         break;
                                     case 3:
-                                        empty = "Manual";
-                                        var num3 = Marshal.AllocHGlobal(4095);
+                                        startMode = "Manual";
+                                        var triggerInfoBuffer = Marshal.AllocHGlobal(4095);
                                         try
                                         {
-                                            if (Win32.QueryServiceConfig2(service, 8U, num3, 4095U, ref bytesNeeded) && ((Win32._SERVICE_TRIGGER_INFO)Marshal.PtrToStructure(num3, typeof(Win32._SERVICE_TRIGGER_INFO))).cTriggers > 0U)
+                                            if (Win32.QueryServiceConfig2(service, 8U, triggerInfoBuffer, 4095U, ref bytesNeeded) && ((Win32._SERVICE_TRIGGER_INFO)Marshal.PtrToStructure(triggerInfoBuffer, typeof(Win32._SERVICE_TRIGGER_INFO))).cTriggers > 0U)
                                             {
-                                                empty += " (Trigger Start)";
+                                                startMode += " (Trigger Start)";
                                             }
                                         }
                                         finally
                                         {
-                                            Marshal.FreeHGlobal(num3);
+                                            Marshal.FreeHGlobal(triggerInfoBuffer);
                                         }
                                         break;
                                     case 4:
-                                        empty = "Disabled";
+                                        startMode = "Disabled";
                                         break;
                                 }
                                 using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
@@ -154,9 +154,9 @@ namespace QuabeNix.GalmeVia
                                         (ColumnNames)"Name, Title, Account, StartMode, PathName, Description, AcceptPause, State, Error",
                                         serviceController.ServiceName,
                                         Utility.CleanSpecial(serviceController.DisplayName),
-                                        stringUpper,
-                                        empty,
-                                        (qconfig?.lpBinaryPathName).AsString(),
+                                        account,
+                                        startMode,
+                                        (config?.lpBinaryPathName).AsString(),
                                         descriptions.GetValue(serviceController.ServiceName),
                                         serviceController.CanPauseAndContinue,
                                         serviceController.Status.ToString().Replace("Pending", " Pending"),
@@ -165,7 +165,7 @@ namespace QuabeNix.GalmeVia
                             }
                             finally
                             {
-                                Marshal.FreeHGlobal(intPtr);
+                                Marshal.FreeHGlobal(configBuffer);
                             }
                         }
                         finally
@@ -181,13 +181,13 @@ namespace QuabeNix.GalmeVia
             }
         }
 
-        private static void  Schema()
+        private static void Schema()
         {
             using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
             {
                 connection.Schema.CreateTable(
                     "Services",
-                    (string)null,
+                    null,
                     "Name",
                     "Title",
                     "Account",

@@ -37,10 +37,10 @@ namespace QuabeNix.GalmeVia
                         WriteLog("Win32_LogicalShareAccess " + row["wmi-path"].AsString());
                         foreach (var access in accessResults.Where(item => item["SecuritySetting"].AsString().EqualsIgnoreCaseInvariant(row["wmi-path"].AsString())))
                         {
-                            var asInt = access["AccessMask"].Reflect().AsInt();
-                            var isFull = asInt == 2032127 || asInt == 2032127;
-                            var isChange = isFull || asInt == 1245637 || asInt == 1245631;
-                            var isRead = isFull || isChange || asInt == 1179817 || asInt == 1179817;
+                            var accessMask = access["AccessMask"].Reflect().AsInt();
+                            var isFull = accessMask == 2032127 || accessMask == 2032127;
+                            var isChange = isFull || accessMask == 1245637 || accessMask == 1245631;
+                            var isRead = isFull || isChange || accessMask == 1179817 || accessMask == 1179817;
                             var isAllow = access["Type"].Reflect().AsInt() == 0;
                             var account = Wmi.Lookup(access["Trustee"].AsString());
                             WriteLog(string.Format("Inserting {0}. UserDomain:{1}, UserName:{2}, IsAllow:{3}, IsRead:{4}, IsChange:{5}, IsFull:{6}", shareName, account["ReferencedDomainName"], account["AccountName"], isAllow,
@@ -105,13 +105,13 @@ namespace QuabeNix.GalmeVia
             {
                 connection.Schema.CreateTable(
                     "Shares",
-                    (string)null,
+                    null,
                     "ShareName",
                     "Description",
                     "Path");
                 connection.Schema.CreateTable(
                     "SharePermissions",
-                    (string)null,
+                    null,
                     "ShareName",
                     "UserDomain",
                     "UserName",
