@@ -31,7 +31,7 @@ namespace QuabeNix.GalmeVia
             {
                 if (_licenseMode.HasValue) { return _licenseMode.Value; }
 
-                using (SqliteConnection connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+                using (SqliteConnection connection = DatabaseManager.Current.Connect())
                 {
                     _licenseMode = connection.QueryString($"select Value from Settings where Name=@0", $"ProductLicense.{AAProductLicense.ModeProperty.Name}").AsEnum<AALicenseMode>();
                 }
@@ -47,7 +47,7 @@ namespace QuabeNix.GalmeVia
         public override void Scan()
         {
             Schema();
-            using (SqliteConnection db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (SqliteConnection db = DatabaseManager.Current.Connect())
             {
                 ADObject computerObject;
                 try
@@ -101,7 +101,7 @@ namespace QuabeNix.GalmeVia
 
         private static void Schema()
         {
-            using (SqliteConnection db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (SqliteConnection db = DatabaseManager.Current.Connect())
             {
                 db.Schema.CreateTable("ActiveDirectory", null, "Name", "Value");
                 db.Schema.CreateTable("ActiveDirectoryScanError", null, "Error");
@@ -122,7 +122,7 @@ namespace QuabeNix.GalmeVia
                 // short-circuit, can't run in minimal license mode (see #report-the-active-directory-group-membership)
                 if (LicenseMode == AALicenseMode.None || domain == null) { return; }
 
-                using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+                using (var db = DatabaseManager.Current.Connect())
                 {
                     foreach (var line in adObject.AdditionalProperties.GetValue("memberOf").AsString().SplitLines().Where(item => item.IsNotEmpty()))
                     {

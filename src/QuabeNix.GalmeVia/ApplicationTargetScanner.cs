@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using QuabeNix.Data;
-using QuabeNix.Data.SQLite;
 
 namespace QuabeNix.GalmeVia
 {
@@ -64,7 +63,7 @@ namespace QuabeNix.GalmeVia
 
         private bool Schema()
         {
-            using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (var db = DatabaseManager.Current.Connect())
             {
                 return db.Schema.CreateTable("Applications", null,
                     "Name",
@@ -144,7 +143,7 @@ namespace QuabeNix.GalmeVia
         private void WriteValue(string subKeyName, string hive, string path, string displayName, string version, string publisher,
             DateTime? installDate, DateTime? installDateTime, string uninstall)
         {
-            using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (var db = DatabaseManager.Current.Connect())
             {
                 db.Insert("Applications", "Name, Version, Publisher, InstallDate, InstallDateTime, Uninstall, RegistryHive, RegistryPath",
                     displayName, version, publisher, installDate, installDateTime, uninstall, hive, path + @"\" + subKeyName);

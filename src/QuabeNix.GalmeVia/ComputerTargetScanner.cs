@@ -783,7 +783,7 @@ namespace QuabeNix.GalmeVia
 				var virtualizationFirmwareEnabled = ToFeatureStatus(row.GetValue("VirtualizationFirmwareEnabled").AsBool());
 				var secondLevelAddressTranslationExtensions = ToFeatureStatus(row.GetValue("SecondLevelAddressTranslationExtensions").AsBool());
 
-				using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+				using (var db = DatabaseManager.Current.Connect())
 				{
 					db.Insert("Processors", "AssetTag, Description, L2Cache, L3Cache, Manufacturer, ProcessorSpeed, Name, TotalProcessors, " +
 						"PhysicalCores, LogicalCores, EnabledCores, Architecture, VMMonitorModeExtensions, VirtualizationFirmwareEnabled, " +
@@ -892,7 +892,7 @@ namespace QuabeNix.GalmeVia
 
 		private static void Schema()
 		{
-			using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+			using (var db = DatabaseManager.Current.Connect())
 			{
 				db.Schema.CreateTable("Computer", "ComputerId", "Name", "HostName", "BootTime", "Manufacturer", "Model", "Memory", "OSName", "OSVersion", "OSServicePack",
 					"SerialNumber", "OSInstallDate", "OSSerialNumber", "SystemDrive", "IEVersion", "OSArchitecture", "Description", "CurrentUser", "ADFirstName", "ADLastName",
@@ -919,7 +919,7 @@ namespace QuabeNix.GalmeVia
 			WriteLog("Scan hardware devices");
 			new HardwareDevicesTargetScanner().Scan();
 
-			using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+			using (var db = DatabaseManager.Current.Connect())
 			{
 				WriteLog("select * from Win32_ComputerSystem");
 				var computerSystem = Wmi.QueryOne("select * from Win32_ComputerSystem");

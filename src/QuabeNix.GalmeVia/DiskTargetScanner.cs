@@ -7,7 +7,6 @@ using System.Management.Automation;
 using System.Security.Principal;
 using System.Text.RegularExpressions;
 using QuabeNix.Data;
-using QuabeNix.Data.SQLite;
 
 namespace QuabeNix.GalmeVia
 {
@@ -187,7 +186,7 @@ namespace QuabeNix.GalmeVia
                     this.WriteLog(string.Format("Unable to retrieve media type: {0}", ex.Message));
                 }
 
-                using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+                using (var db = DatabaseManager.Current.Connect())
                 {
                     db.Insert(
                         "DiskDrives",
@@ -376,7 +375,7 @@ namespace QuabeNix.GalmeVia
                                     }
                                 }
 
-                                using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+                                using (var db = DatabaseManager.Current.Connect())
                                 {
                                     WriteLog("Inserting: {0}".FormatWith(deviceId));
                                     try
@@ -416,7 +415,7 @@ namespace QuabeNix.GalmeVia
 
         private static void Schema()
         {
-            using (var cn = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (var cn = DatabaseManager.Current.Connect())
             {
                 cn.Schema.CreateTable("DiskDrives", null, new[]
                 {

@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using QuabeNix.Data.SQLite;
 using Microsoft.Win32;
 
 namespace QuabeNix.GalmeVia {
@@ -29,8 +28,7 @@ namespace QuabeNix.GalmeVia {
             public string SerialNumber { private get; set; }
 
             public void Insert() {
-                var connection = (SqliteConnection)DatabaseManager.Current.Connect();
-                using (connection) {
+                using (var connection = DatabaseManager.Current.Connect()) {
                     connection.Insert(
                         "Displays",
                         "InstanceId, Manufacturer, Description, ManufacturerId, DeviceId, BuildDate, SerialNumber, Model, EdidVersion",
@@ -126,8 +124,7 @@ namespace QuabeNix.GalmeVia {
                 WriteLog(ex.Message);
             }
 
-            var connection = (SqliteConnection)DatabaseManager.Current.Connect();
-            using (connection) {
+            using (var connection = DatabaseManager.Current.Connect()) {
                 var displays = connection.Query("select * from HardwareDevices").Where(item => item["ClassKey"].AsString().ContainsIgnoreCase("Monitor"));
                 foreach (var device in displays) {
                     var instanceId = device["InstanceId"].AsString();
@@ -185,8 +182,7 @@ namespace QuabeNix.GalmeVia {
         }
 
         private void Schema() {
-            var connection = (SqliteConnection)DatabaseManager.Current.Connect();
-            using (connection) {
+            using (var connection = DatabaseManager.Current.Connect()) {
                 connection.Schema.CreateTable("Displays", null,
                     "InstanceId",
                     "Manufacturer",

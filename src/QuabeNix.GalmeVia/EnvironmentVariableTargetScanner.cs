@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using QuabeNix.Data.SQLite;
 
 namespace QuabeNix.GalmeVia
 {
@@ -10,8 +9,7 @@ namespace QuabeNix.GalmeVia
         public override void Scan() {
             Schema();
 
-            var connection = (SqliteConnection)DatabaseManager.Current.Connect();
-            using (connection) {
+            using (var connection = DatabaseManager.Current.Connect()) {
                 foreach (var row in Wmi.Query("select UserName, Name, VariableValue from Win32_Environment")) {
                     connection.Insert("EnvironmentVariables", "UserName, Name, Value", row["UserName"].AsString(), row["Name"].AsString(), row["VariableValue"].AsString());
                 }
@@ -19,8 +17,7 @@ namespace QuabeNix.GalmeVia
         }
 
         private static void Schema() {
-            var connection = (SqliteConnection)DatabaseManager.Current.Connect();
-            using (connection) {
+            using (var connection = DatabaseManager.Current.Connect()) {
                 connection.Schema.CreateTable("EnvironmentVariables", null, "UserName", "Name", "Value");
             }
         }

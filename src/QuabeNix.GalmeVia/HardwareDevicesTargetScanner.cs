@@ -21,7 +21,7 @@ namespace QuabeNix.GalmeVia
 
         public override void Scan()
         {
-            using (SqliteConnection connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect()) {
+            using (SqliteConnection connection = DatabaseManager.Current.Connect()) {
                 if (connection.Schema.TableExists("HardwareDevices")) return;
 
                 connection.Schema.CreateTable("HardwareDevices", null, new string[]
@@ -181,7 +181,7 @@ namespace QuabeNix.GalmeVia
 
             public void Insert()
             {
-                using (SqliteConnection connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect()) {
+                using (SqliteConnection connection = DatabaseManager.Current.Connect()) {
                     connection.Insert("HardwareDevices", "InstanceId, ClassName, Name, ClassKey, DriverProvider, DriverSigner, DriverDate, DriverVersion",
                                       InstanceId, ClassName, Name, ClassKey, DriverProvider, DriverSigner, DriverDate, DriverVersion);
                 }

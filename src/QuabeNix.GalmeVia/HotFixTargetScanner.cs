@@ -17,7 +17,7 @@ namespace QuabeNix.GalmeVia
 
         public override void Scan()
         {
-            using (SqliteConnection connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect()) {
+            using (SqliteConnection connection = DatabaseManager.Current.Connect()) {
                 connection.Schema.CreateTable("HotFixes", null, new[]
                     {
                         "Name", "HelpLink", "Description", "InstalledBy", "InstalledOn", "Program", "Version", "Publisher"
@@ -386,7 +386,7 @@ namespace QuabeNix.GalmeVia
 
         private void WriteValue(Application app)
         {
-            using (SqliteConnection connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect()) {
+            using (SqliteConnection connection = DatabaseManager.Current.Connect()) {
                 connection.Insert("HotFixes", "Name, Version, Publisher, Program, HelpLink, InstalledOn",
                                   app.DisplayName, app.Version, app.Publisher, app.ParentKeyName, app.HelpLink,
                                   app.InstallDateTime ?? app.InstallDate);

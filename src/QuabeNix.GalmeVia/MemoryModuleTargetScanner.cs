@@ -16,7 +16,7 @@ namespace QuabeNix.GalmeVia
         private static void ScanMemory()
         {
             foreach (DataRow item in Wmi.Query("select * from Win32_PhysicalMemory")) {
-                using (SqliteConnection connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect()) {
+                using (SqliteConnection connection = DatabaseManager.Current.Connect()) {
                     connection.Insert("MemoryModules", "Tag, Speed, Width, SerialNumber, Model, Capacity, DeviceLocator",
                                              item["Tag"].AsString(),
                                              item["Speed"].Reflect().AsInt(),
@@ -32,7 +32,7 @@ namespace QuabeNix.GalmeVia
 
         private static void Schema()
         {
-            using (SqliteConnection connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect()) {
+            using (SqliteConnection connection = DatabaseManager.Current.Connect()) {
                 connection.Schema.CreateTable("MemoryModules", null, new[]
                     {
                         "Tag",

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using QuabeNix.Data;
-using QuabeNix.Data.SQLite;
 using QuabeNix.Diagnostics;
 
 namespace QuabeNix.GalmeVia
@@ -147,7 +146,7 @@ namespace QuabeNix.GalmeVia
                                         startMode = "Disabled";
                                         break;
                                 }
-                                using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+                                using (var connection = DatabaseManager.Current.Connect())
                                 {
                                     connection.Insert(
                                         "Services",
@@ -183,7 +182,7 @@ namespace QuabeNix.GalmeVia
 
         private static void Schema()
         {
-            using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (var connection = DatabaseManager.Current.Connect())
             {
                 connection.Schema.CreateTable(
                     "Services",

@@ -4,7 +4,6 @@ using System.Data;
 using System.IO;
 using System.Linq;
 using QuabeNix.Data;
-using QuabeNix.Data.SQLite;
 using QuabeNix.Diagnostics;
 
 namespace QuabeNix.GalmeVia
@@ -45,7 +44,7 @@ namespace QuabeNix.GalmeVia
                             var account = Wmi.Lookup(access["Trustee"].AsString());
                             WriteLog(string.Format("Inserting {0}. UserDomain:{1}, UserName:{2}, IsAllow:{3}, IsRead:{4}, IsChange:{5}, IsFull:{6}", shareName, account["ReferencedDomainName"], account["AccountName"], isAllow,
                                 isRead, isChange, isFull));
-                            using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+                            using (var connection = DatabaseManager.Current.Connect())
                             {
                                 connection.Insert(
                                     "SharePermissions",
@@ -76,7 +75,7 @@ namespace QuabeNix.GalmeVia
                 var queryResults = Wmi.Query("select * from Win32_Share");
                 for (var i = 0; i <= queryResults.Length - 1; i++)
                 {
-                    using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+                    using (var connection = DatabaseManager.Current.Connect())
                     {
                         connection.Insert(
                             "Shares",
@@ -101,7 +100,7 @@ namespace QuabeNix.GalmeVia
 
         private static void Schema()
         {
-            using (var connection = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (var connection = DatabaseManager.Current.Connect())
             {
                 connection.Schema.CreateTable(
                     "Shares",

@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text.RegularExpressions;
 using QuabeNix.Data;
-using QuabeNix.Data.SQLite;
 using QuabeNix.Diagnostics;
 
 namespace QuabeNix.GalmeVia
@@ -250,7 +249,7 @@ namespace QuabeNix.GalmeVia
                     tasks = ParseFileLegacy(output);
                     WriteLog("Done Parsing output from WindowsTaskScheduleTargetScanner---");
                 }
-                using (var sqliteConnection = (DatabaseManager.Current as SqliteDatabaseManager).Connect())
+                using (var sqliteConnection = DatabaseManager.Current.Connect())
                 {
                     foreach (WindowsTaskSchedule item in tasks)
                     {
@@ -267,7 +266,7 @@ namespace QuabeNix.GalmeVia
 
         private static void Schema()
         {
-            using (var sqliteConnection = (DatabaseManager.Current as SqliteDatabaseManager).Connect())
+            using (var sqliteConnection = DatabaseManager.Current.Connect())
             {
                 sqliteConnection.Schema.CreateTable("WindowsTaskSchedules", null, "Folder", "TaskName", "NextRunTime", "Status");
             }

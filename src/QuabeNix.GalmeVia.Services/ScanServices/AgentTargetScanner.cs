@@ -11,7 +11,7 @@ namespace QuabeNix.GalmeVia
     {
         public override void Scan()
         {
-            using (var db = ((SqliteDatabaseManager)DatabaseManager.Current).Connect())
+            using (var db = DatabaseManager.Current.Connect())
             {
                 db.DateTimeFormat = SqliteConnection.DateTimeFormatMaskWithOffset;
                 db.Schema.CreateTable(
